@@ -9,7 +9,6 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Text;
 using SoftwareManager.Models;
 using SoftwareManager.Services;
-using SoftwareManager.Handlers;
 using SoftwareManager.Utils;
 
 namespace SoftwareManager
@@ -399,11 +398,11 @@ namespace SoftwareManager
 
             if (!string.IsNullOrEmpty(_searchKeyword) && _searchKeyword != "搜索软件...")
             {
-                // Only the item text is lower-cased here, not the keyword. A match therefore needs
-                // a keyword that is already lower case.
+                // Both the item text and the keyword are lower-cased, so a match ignores case.
+                var keyword = _searchKeyword.ToLower();
                 filtered = filtered.Where(s =>
-                    (s.Name?.ToLower().Contains(_searchKeyword) == true) ||
-                    (s.Description?.ToLower().Contains(_searchKeyword) == true));
+                    (s.Name?.ToLower().Contains(keyword) == true) ||
+                    (s.Description?.ToLower().Contains(keyword) == true));
             }
 
             // The index is captured before sorting so that equal keys can fall back to the source

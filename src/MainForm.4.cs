@@ -776,8 +776,12 @@ namespace SoftwareManager
                 // Clicking anywhere else deactivates the popup and closes it.
                 if (!popup.IsDisposed) popup.Close();
             };
+            // A click anywhere else in the application also closes it while it is open.
+            var clickFilter = new PopupClickFilter(popup);
+            Application.AddMessageFilter(clickFilter);
             popup.FormClosed += (s, ev) =>
             {
+                Application.RemoveMessageFilter(clickFilter);
                 // Only the current popup clears the field. An older popup closing late does not
                 // wipe out a newer one.
                 if (_reinstallPopup == popup) _reinstallPopup = null;

@@ -19,7 +19,7 @@ namespace SoftwareManager
 {
     public partial class MainForm : Form
     {
-        private async void _statusUpgradeBtn_Click(object s, EventArgs e)
+        private void StatusUpgradeBtn_Click(object s, EventArgs e)
         {
             if (_latestUpdateInfo == null)
                 return;
@@ -75,124 +75,6 @@ namespace SoftwareManager
             {
                 btn.IconImage = icon;
                 btn.Invalidate();
-            }
-        }
-
-        private async Task DownloadAndInstallUpdate(UpdateInfo info)
-        {
-            try
-            {
-                var tempDir = Path.Combine(Path.GetTempPath(), "SoftwareManager_Update");
-                Directory.CreateDirectory(tempDir);
-
-                string newExePath = Path.Combine(tempDir, $"SoftwareManager_v{info.Version}.exe");
-                string currentExePath = System.Windows.Forms.Application.ExecutablePath;
-                string currentExeName = Path.GetFileName(currentExePath);
-                string batPath = Path.Combine(tempDir, "update.bat");
-
-                using (var client = CreateUpdateHttpClient())
-                {
-                    using (var response = await client.GetAsync(info.DownloadUrl, HttpCompletionOption.ResponseHeadersRead))
-                    {
-                        response.EnsureSuccessStatusCode();
-                        var totalBytes = response.Content.Headers.ContentLength;
-                        using (var stream = await response.Content.ReadAsStreamAsync())
-                        using (var fs = new FileStream(newExePath, FileMode.Create, FileAccess.Write, FileShare.None))
-                        {
-                            byte[] buffer = new byte[81920];
-                            long downloaded = 0;
-                            int bytesRead;
-                            var lastUpdate = DateTime.MinValue;
-
-                            while ((bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length)) > 0)
-                            {
-                                await fs.WriteAsync(buffer, 0, bytesRead);
-                                downloaded += bytesRead;
-
-                                if (totalBytes.HasValue)
-                                {
-                                    var percent = (int)((downloaded * 100) / totalBytes.Value);
-                                    percent = Math.Min(100, Math.Max(0, percent));
-
-                                    var now = DateTime.Now;
-                                    if ((now - lastUpdate).TotalMilliseconds > 100)
-                                    {
-                                        BeginInvoke(new Action(() =>
-                                        {
-                                            if (_statusProgressBar.Value != percent)
-                                                _statusProgressBar.Value = percent;
-                                            string downloadedMB = (downloaded / 1024.0 / 1024.0).ToString("F1");
-                                            string totalMB = (totalBytes.Value / 1024.0 / 1024.0).ToString("F1");
-                                            _statusLabel.Text = $"正在下载更新... {percent}% ({downloadedMB}MB / {totalMB}MB)";
-                                        }));
-                                        lastUpdate = DateTime.Now;
-                                    }
-                                }
-                            }
-
-                            Action hideProgressAction = null;
-                            hideProgressAction = () =>
-                            {
-                                if (_statusProgressBar.Value != 100)
-                                    _statusProgressBar.Value = 100;
-                                _statusLabel.Text = "";
-                                _statusLabel.ForeColor = ColorTextSecondary;
-                            };
-                            BeginInvoke(hideProgressAction);
-                        }
-                    }
-                }
-
-                var batContent = string.Format(@"@echo off
-chcp 65001 > nul
-echo 等待主程序退出...
-:waitloop
-timeout /t 1 /nobreak > nul
-tasklist /FI ""IMAGENAME eq {4}"" 2>nul | find /I ""{4}"" > nul
-if not errorlevel 1 goto waitloop
-echo 正在覆盖安装...
-copy /Y ""{0}"" ""{1}""
-if errorlevel 1 (echo 更新失败,请检查权限 & pause & exit /b 1)
-echo 启动新版本...
-start """" ""{2}""
-del ""{3}""
-del ""%~f0""
-", newExePath, currentExePath, currentExePath, newExePath, currentExeName);
-
-                File.WriteAllText(batPath, batContent, new UTF8Encoding(true));
-
-                var psi = new System.Diagnostics.ProcessStartInfo
-                {
-                    FileName = batPath,
-                    CreateNoWindow = true,
-                    UseShellExecute = true,
-                    WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden,
-                };
-
-                try
-                {
-                    psi.Verb = "runas"; 
-                    System.Diagnostics.Process.Start(psi);
-                }
-                catch
-                {
-                    psi.Verb = ""; 
-                    System.Diagnostics.Process.Start(psi);
-                }
-
-                BeginInvoke(new Action(() => System.Windows.Forms.Application.Exit()));
-            }
-            catch (Exception ex)
-            {
-                BeginInvoke(new Action(() =>
-                {
-                    _statusLabel.Text = $"更新下载失败: {ex.Message}";
-                    _statusLabel.ForeColor = ColorDanger;
-                    _statusProgressBar.Visible = false;
-                    if (_statusUpgradeIcon != null)
-                        _statusUpgradeIcon.Visible = true;
-                    _statusUpgradeBtn.Visible = true;
-                }));
             }
         }
 

@@ -312,6 +312,11 @@ namespace SoftwareManager.Services
                 Config.BaseUrls = new[] { BaseUrl };
             }
 
+            if (string.IsNullOrEmpty(Config.IconBaseUrl))
+            {
+                Config.IconBaseUrl = CategoryIconBaseUrl;
+            }
+
             if (Config.Software != null)
             {
                 foreach (var sw in Config.Software)

@@ -408,7 +408,7 @@ namespace SoftwareManager.Services
 
                     // 升级或安装：都重新检测实际版本
                     System.Threading.Thread.Sleep(1500);
-                    string detectedVer = InstalledDetectionService.Detect(software.Name);
+                    string detectedVer = InstalledDetectionService.Detect(software.Name, forceRefresh: true);
                     string detectLogFile = Path.Combine(Path.GetTempPath(), "SoftwareManager_install.log");
                     string sameVerStr = IsSameVersion(detectedVer, oldVersion) ? "true" : "false";
                     string detLogMsg = "  detectedVer=" + (detectedVer ?? "null") + " IsSameVersion=" + sameVerStr + Environment.NewLine;
