@@ -654,9 +654,9 @@ namespace SoftwareManager
                         footerPanel.Width = desiredW;
 
                     var panelTop = _contentPanel.Top;
-                    footerPanel.Location = new Point(0, panelTop - footerPanel.Height);
+                    PositionRecommendedFooter(footerPanel);
 
-                    int gridH = _softwareFlowPanel?.Height ?? 0;
+                    int gridH = gridPanel.Height;
                     int totalNeeded = gridH + 96;
                     int visibleH = _contentPanel.ClientSize.Height;
                     // The footer is shown only when the list plus 96 pixels fits in the visible
