@@ -74,7 +74,7 @@ namespace SoftwareManager.Services
                 {
                     SoftwareName = software.Name,
                     Status = SoftwareStatus.Failed,
-                    Message = "无法调用迅雷，请确认已安装迅雷"
+                    Message = "无法调用迅雷下载"
                 });
             }
             return Task.CompletedTask;

@@ -1,0 +1,145 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using SoftwareManager.Utils;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SoftwareManager.Tests
+{
+    /// <summary>Jobs 1, 2, 16 to 19: the start, offline mode, the sidebar's bottom buttons, the window.</summary>
+    public class StartTests
+    {
+        [Fact]
+        public void Start_LoadsCatalogueFromMirrorAndLandsOnRecommended()
+        {
+            var form = Ui.Open();
+            try
+            {
+                Assert.Equal("演示软件管家", Ui.Text(Ui.Get<Label>(form, "_sidebarTitle")));
+                Assert.Equal("装机必备", Ui.Get<string>(form, "_currentCategory"));
+                var names = Ui.Run(() => Ui.Get<List<MainForm.CategoryButton>>(form, "_categoryButtons").Select(b => b.CategoryName).ToArray());
+                Assert.Equal(new[] { "装机必备", "常用软件", "全部软件", "系统工具", "影音播放", "办公学习", "网络应用", "图像处理", "安全防护", "AI应用类" }, names);
+                Assert.Equal(6, Ui.Run(() => Ui.Get<Panel>(form, "_recommendedGridPanel").Controls.Count));
+            }
+            finally
+            {
+                Ui.Close(form);
+            }
+        }
+
+        [Fact]
+        public void Offline_ShowsDefaultConfigAndReconnectSaysFailedWhileDown()
+        {
+            Stub.WithServerDown(() =>
+            {
+                var form = Ui.Open();
+                try
+                {
+                    Assert.Equal("示例软件管家", Ui.Text(Ui.Get<Label>(form, "_sidebarTitle")));
+                    var offline = Ui.Get<Panel>(form, "_offlinePanel");
+                    Assert.True(Ui.Run(() => offline.Visible));
+                    var retry = Ui.Run(() => Descendants(offline).OfType<MainForm.StyledButton>().Single());
+                    Assert.Equal("重新连接", Ui.Text(retry));
+
+                    Ui.Click(retry);
+                    Ui.WaitFor(() => Ui.Dialog("连接失败") != null, "连接失败");
+                    Ui.CloseDialog(Ui.Dialog("连接失败"));
+                    Ui.WaitFor(() => retry.Text == "重新连接" && retry.Enabled, "retry button back");
+                }
+                finally
+                {
+                    Ui.Close(form);
+                }
+            });
+        }
+
+        [Fact]
+        public void Shortcut_IsAttemptedAfterTheCatalogueLoads()
+        {
+            long before = File.Exists(Logger.LogFilePath) ? new FileInfo(Logger.LogFilePath).Length : 0;
+            var form = Ui.Open();
+            Ui.Close(form);
+            using (var stream = new FileStream(Logger.LogFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                stream.Seek(before, SeekOrigin.Begin);
+                // WScript.Shell is the host's door here: the attempt is made and its failure logged.
+                Assert.Contains("[快捷方式]", new StreamReader(stream).ReadToEnd());
+            }
+        }
+
+        [Theory]
+        [InlineData("打开下载目录", "explorer.exe ")]
+        [InlineData("软件卸载", "control.exe appwiz.cpl")]
+        public void BottomButtons_OpenExplorerAndProgramsAndFeatures(string button, string opened)
+        {
+            string log = Path.Combine(Stub.Work, "opened.log");
+            File.Delete(log);
+            Environment.CurrentDirectory = Stub.Work;
+            var form = Ui.Open();
+            try
+            {
+                var btn = Ui.Run(() => Descendants(Ui.Get<Panel>(form, "_bottomBarPanel")).OfType<Button>().Single(b => b.Text == button));
+                Ui.Click(btn);
+                Ui.WaitFor(() => File.Exists(log), "the stand-in to be started");
+                string expected = opened.StartsWith("explorer") ? opened + DownloadUtils.GetDownloadDir() : opened;
+                Ui.WaitFor(() => File.ReadAllText(log).Contains(expected), expected);
+            }
+            finally
+            {
+                Ui.Close(form);
+            }
+        }
+
+        [Fact]
+        public void Window_DragsResizesAndCloses()
+        {
+            var form = Ui.Open();
+            var topBar = Ui.Get<Panel>(form, "_topBarPanel");
+            Point start = Ui.Run(() => form.Location);
+            Size size = Ui.Run(() => form.Size);
+
+            // Drag from the middle of the top bar.
+            Ui.Run(() => Cursor.Position = new Point(start.X + 400, start.Y + 30));
+            Ui.Call(topBar, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 300, 30, 0));
+            Ui.Run(() => Cursor.Position = new Point(start.X + 370, start.Y + 10));
+            Ui.Call(topBar, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 270, 10, 0));
+            Ui.Call(topBar, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 270, 10, 0));
+            Assert.Equal(new Point(start.X - 30, start.Y - 20), Ui.Run(() => form.Location));
+
+            // Resize at the right edge, the pointer staying on the top bar: narrower, never below
+            // the minimum width.
+            int right = Ui.Run(() => topBar.Width - 2);
+            Point edge = Ui.Run(() => topBar.PointToScreen(new Point(right, 30)));
+            Ui.Run(() => Cursor.Position = edge);
+            Ui.Call(topBar, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, right, 30, 0));
+            Ui.Run(() => Cursor.Position = new Point(edge.X - 60, edge.Y));
+            Ui.Call(topBar, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, right - 60, 30, 0));
+            Assert.Equal(size.Width - 60, Ui.Run(() => form.Width));
+            Ui.Run(() => Cursor.Position = new Point(edge.X - 400, edge.Y));
+            Ui.Call(topBar, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, right - 400, 30, 0));
+            Ui.Call(topBar, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, right - 400, 30, 0));
+            Assert.Equal(1000, Ui.Run(() => form.Width));
+
+            // ✕ closes the window (— asks the window manager to minimise it, and Xvfb has none).
+            var close = Ui.Run(() => topBar.Controls.OfType<Button>().OrderBy(b => b.Left).Last());
+            Ui.Call(close, "OnClick", EventArgs.Empty);
+            Ui.WaitFor(() => form.IsDisposed || !form.Visible, "window closed");
+            Ui.Close(form);
+        }
+
+        internal static IEnumerable<Control> Descendants(Control parent)
+        {
+            foreach (Control c in parent.Controls)
+            {
+                yield return c;
+                foreach (var d in Descendants(c)) yield return d;
+            }
+        }
+    }
+}
