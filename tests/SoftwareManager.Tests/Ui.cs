@@ -38,9 +38,9 @@ namespace SoftwareManager.Tests
         public static void Run(Action action) => Pump.Invoke(action);
 
         /// <summary>Opens the main window as Program does and waits until the catalogue is loaded.</summary>
-        public static MainForm Open()
+        public static MainForm Open(bool reset = true)
         {
-            Stub.ResetInstalls();
+            if (reset) Stub.ResetInstalls();
             var form = Run(() =>
             {
                 var f = new MainForm();
