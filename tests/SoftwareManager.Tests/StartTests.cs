@@ -106,24 +106,28 @@ namespace SoftwareManager.Tests
 
             // Drag from the middle of the top bar.
             Ui.Run(() => Cursor.Position = new Point(start.X + 400, start.Y + 30));
+            Thread.Sleep(300);                 // the pointer's enter and leave events from the warp
+            Ui.Run(Application.DoEvents);
             Ui.Call(topBar, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 300, 30, 0));
             Ui.Run(() => Cursor.Position = new Point(start.X + 370, start.Y + 10));
             Ui.Call(topBar, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 270, 10, 0));
             Ui.Call(topBar, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 270, 10, 0));
             Assert.Equal(new Point(start.X - 30, start.Y - 20), Ui.Run(() => form.Location));
 
-            // Resize at the right edge, the pointer staying on the top bar: narrower, never below
-            // the minimum width.
+            // Resize from the right edge: narrower, never below the minimum width. The pointer
+            // moves across the middle of the top bar, away from its edges and buttons.
             int right = Ui.Run(() => topBar.Width - 2);
-            Point edge = Ui.Run(() => topBar.PointToScreen(new Point(right, 30)));
-            Ui.Run(() => Cursor.Position = edge);
+            Point middle = Ui.Run(() => topBar.PointToScreen(new Point(500, 30)));
+            Ui.Run(() => Cursor.Position = middle);
+            Thread.Sleep(300);                 // the pointer's enter and leave events from the drag
+            Ui.Run(Application.DoEvents);
             Ui.Call(topBar, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, right, 30, 0));
-            Ui.Run(() => Cursor.Position = new Point(edge.X - 60, edge.Y));
-            Ui.Call(topBar, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, right - 60, 30, 0));
+            Ui.Run(() => Cursor.Position = new Point(middle.X - 60, middle.Y));
+            Ui.Call(topBar, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 440, 30, 0));
             Assert.Equal(size.Width - 60, Ui.Run(() => form.Width));
-            Ui.Run(() => Cursor.Position = new Point(edge.X - 400, edge.Y));
-            Ui.Call(topBar, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, right - 400, 30, 0));
-            Ui.Call(topBar, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, right - 400, 30, 0));
+            Ui.Run(() => Cursor.Position = new Point(middle.X - 400, middle.Y));
+            Ui.Call(topBar, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 100, 30, 0));
+            Ui.Call(topBar, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 100, 30, 0));
             Assert.Equal(1000, Ui.Run(() => form.Width));
 
             // ✕ closes the window (— asks the window manager to minimise it, and Xvfb has none).

@@ -34,9 +34,6 @@ namespace SoftwareManager.Tests
             ResetInstalls();
         }
 
-        public static string[] CatalogueNames =>
-            JObject.Parse(File.ReadAllText(Path.Combine(Mirror, "config.json")))["software"].Select(s => (string)s["name"]).ToArray();
-
         /// <summary>Sets the catalogue's downloadComponent, as start.sh's engine setting does.</summary>
         public static void SetEngine(string engine)
         {
@@ -84,17 +81,18 @@ namespace SoftwareManager.Tests
         /// <summary>Nothing of the catalogue installed, downloaded or recorded; UpTool 1.0.0 installed.</summary>
         public static void ResetInstalls()
         {
+            string[] names = JObject.Parse(File.ReadAllText(Path.Combine(Mirror, "config.json")))["software"].Select(s => (string)s["name"]).ToArray();
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(UninstallKey))
             {
-                foreach (string name in CatalogueNames)
+                foreach (string name in names)
                     key.DeleteSubKeyTree(name, false);
             }
             foreach (string file in Directory.GetFiles(DownloadUtils.GetDownloadDir(), "*.exe*"))
             {
-                if (CatalogueNames.Any(n => Path.GetFileName(file).StartsWith(n + "_")))
+                if (names.Any(n => Path.GetFileName(file).StartsWith(n + "_")))
                     File.Delete(file);
             }
-            foreach (string name in CatalogueNames)
+            foreach (string name in names)
                 PortableStateService.RemoveRecord(name);
             Install("UpTool_1.0.0");
         }
