@@ -19,6 +19,7 @@ mkdir -p "$run"
 python3 "$here/stubs/layout.py" --out "$run" --engine "$engine" \
     --installer "$here/stubs/installer/$bin/installer.exe" --opener "$here/stubs/opener/$bin/opener.exe"
 
+: > "$run/server.log"
 python3 -u "$here/stubs/server.py" --root "$run/www" --rate 2000000 > "$run/server.log" 2>&1 &
 server=$!
 trap 'kill $server 2>/dev/null' EXIT
