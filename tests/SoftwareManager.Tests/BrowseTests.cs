@@ -16,6 +16,9 @@ namespace SoftwareManager.Tests
         private static string[] EmptyLabels(MainForm form) => Ui.Run(() =>
             Ui.Get<FlowLayoutPanel>(form, "_softwareFlowPanel").Controls.OfType<Label>().Select(l => l.Text).ToArray());
 
+        private static Button[] PageButtons(MainForm form) => Ui.Run(() =>
+            Ui.Get<FlowLayoutPanel>(form, "_paginationBtnPanel").Controls.OfType<Button>().ToArray());
+
         [Fact]
         public void Browse_ListsCardsByOrder_TwentyAPage_AndSaysWhenEmpty()
         {
@@ -26,7 +29,8 @@ namespace SoftwareManager.Tests
                 var card = Ui.Card(form, "FastZip");
                 var texts = Ui.Run(() => card.Controls.OfType<Label>().Select(l => l.Text).ToArray());
                 Assert.Equal(new[] { "FastZip", "v2.1.0", "快速压缩解压工具，支持多种格式", "1.2 MB  |  2026-11-20  |  下载 52310 次" }, texts.Take(4));
-                Assert.NotNull(Ui.Run(() => card.Controls.OfType<PictureBox>().Single()));
+                var icon = Ui.Run(() => card.Controls.OfType<PictureBox>().Single());
+                Ui.WaitFor(() => icon.Image != null, "the card's icon");
                 Assert.Contains("已安装 v1.0.0", Ui.Run(() => Ui.Card(form, "UpTool").Controls.OfType<Label>().ElementAt(3).Text));
 
                 Ui.SelectCategory(form, "系统工具");
@@ -34,11 +38,11 @@ namespace SoftwareManager.Tests
                 Assert.Equal(20, firstPage.Length);
                 Assert.Equal("SysTool22", firstPage[0]);   // order 1
                 Assert.Equal("系统工具 已加载 22 个软件", Ui.Text(Ui.Get<Label>(form, "_statusLabel")));
-                Assert.NotNull(Ui.Get<FlowLayoutPanel>(form, "_paginationBtnPanel"));
+                Assert.Equal(new[] { "<", "1", "2", ">" }, PageButtons(form).Select(b => b.Text));
 
-                Ui.Call(form, "GoToPage", 2);
+                Ui.Click(PageButtons(form).Single(b => b.Text == "2"));
                 Assert.Equal(new[] { "SysTool02", "SysTool01" }, CardNames(form));
-                Ui.Call(form, "GoToPage", 3);                  // past the last page: nothing changes
+                Ui.Click(PageButtons(form).Single(b => b.Text == ">"));   // past the last page: nothing changes
                 Assert.Equal(2, Ui.Get<int>(form, "_currentPage"));
 
                 Ui.SelectCategory(form, "AI应用类");
@@ -72,6 +76,8 @@ namespace SoftwareManager.Tests
                 var grid = Ui.Get<Panel>(form, "_recommendedGridPanel");
                 Assert.Equal(1, Ui.Run(() => grid.Controls.Count));
                 Assert.Contains("NotePlus", Ui.Run(() => grid.Controls[0].Controls.OfType<Label>().First().Text));
+                Ui.Run(() => search.Text = "播放器");             // only in MediaBox's description
+                Assert.Contains("暂无装机必备软件", EmptyLabels(form));
             }
             finally
             {

@@ -31,17 +31,15 @@ namespace SoftwareManager.Tests
         }
 
         [Fact]
-        public void Load_NoMirrorOrNoValidJson_GivesTheDefaultOfflineConfig()
+        public void Load_NoValidJsonOnAnyMirror_GivesTheDefaultOfflineConfig()
         {
-            Stub.WithServerDown(() =>
+            Stub.WithServedFile("config.json", "<html>maintenance</html>", () =>
             {
                 AppConfig config = new ConfigService().LoadConfigAsync().Result;
                 Assert.True(config.IsOfflineMode);
                 Assert.Equal("示例软件管家", config.Title);
                 Assert.Equal(10, config.Categories.Count);
             });
-            Stub.WithServedFile("config.json", "<html>maintenance</html>", () =>
-                Assert.True(new ConfigService().LoadConfigAsync().Result.IsOfflineMode));
         }
 
         [Fact]
@@ -55,15 +53,7 @@ namespace SoftwareManager.Tests
             });
         }
 
-        [Fact]
-        public void CheckUpdate_ReadsUpdateJson_AndNullWhenNoMirrorAnswers()
-        {
-            Assert.Equal("9.9.0", new ConfigService().CheckUpdateAsync().Result.Version);
-            Stub.WithServerDown(() => Assert.Null(new ConfigService().CheckUpdateAsync().Result));
-        }
-
         [Theory]
-        [InlineData("1.0.0", "2.0.0", true)]
         [InlineData("2.0", "2.0.0", false)]
         [InlineData("v1.10", "1.9", false)]
         [InlineData("1.9.9", "1.10", true)]

@@ -47,10 +47,13 @@ namespace SoftwareManager.Tests
                     var retry = Ui.Run(() => Descendants(offline).OfType<MainForm.StyledButton>().Single());
                     Assert.Equal("重新连接", Ui.Text(retry));
 
-                    Ui.Click(retry);
-                    Ui.WaitFor(() => Ui.Dialog("连接失败") != null, "连接失败");
-                    Ui.CloseDialog(Ui.Dialog("连接失败"));
-                    Ui.WaitFor(() => retry.Text == "重新连接" && retry.Enabled, "retry button back");
+                    // Each try, the first and the one after it, says 连接失败.
+                    for (int i = 0; i < 2; i++)
+                    {
+                        Ui.Click(retry);
+                        Ui.WaitFor(() => Ui.Dialog("连接失败") != null, "连接失败");
+                        Ui.CloseDialog(Ui.Dialog("连接失败"));
+                    }
                 }
                 finally
                 {
@@ -69,7 +72,8 @@ namespace SoftwareManager.Tests
             {
                 stream.Seek(before, SeekOrigin.Begin);
                 // WScript.Shell is the host's door here: the attempt is made and its failure logged.
-                Assert.Contains("[快捷方式]", new StreamReader(stream).ReadToEnd());
+                string desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+                Assert.Contains("[快捷方式] 创建失败 [" + desktop + "]", new StreamReader(stream).ReadToEnd());
             }
         }
 
@@ -112,23 +116,25 @@ namespace SoftwareManager.Tests
             Ui.Run(() => Cursor.Position = new Point(start.X + 370, start.Y + 10));
             Ui.Call(topBar, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 270, 10, 0));
             Ui.Call(topBar, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 270, 10, 0));
-            Assert.Equal(new Point(start.X - 30, start.Y - 20), Ui.Run(() => form.Location));
+            Ui.WaitFor(() => form.Location == new Point(start.X - 30, start.Y - 20), "the window dragged");
 
             // Resize from the right edge: narrower, never below the minimum width. The pointer
-            // moves across the middle of the top bar, away from its edges and buttons.
+            // moves along the top bar above its children (y = 10), away from its edges.
             int right = Ui.Run(() => topBar.Width - 2);
-            Point middle = Ui.Run(() => topBar.PointToScreen(new Point(500, 30)));
+            Point middle = Ui.Run(() => topBar.PointToScreen(new Point(500, 10)));
             Ui.Run(() => Cursor.Position = middle);
             Thread.Sleep(300);                 // the pointer's enter and leave events from the drag
             Ui.Run(Application.DoEvents);
-            Ui.Call(topBar, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, right, 30, 0));
+            Ui.Call(topBar, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, right, 10, 0));
             Ui.Run(() => Cursor.Position = new Point(middle.X - 60, middle.Y));
-            Ui.Call(topBar, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 440, 30, 0));
-            Assert.Equal(size.Width - 60, Ui.Run(() => form.Width));
+            Ui.Call(topBar, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 440, 10, 0));
+            // Under Mono the X server's resize notices come after Width is set: each result is
+            // read once it has settled.
+            Ui.WaitFor(() => form.Width == size.Width - 60, "the window narrower");
             Ui.Run(() => Cursor.Position = new Point(middle.X - 400, middle.Y));
-            Ui.Call(topBar, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 100, 30, 0));
-            Ui.Call(topBar, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 100, 30, 0));
-            Assert.Equal(1000, Ui.Run(() => form.Width));
+            Ui.Call(topBar, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 100, 10, 0));
+            Ui.Call(topBar, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 100, 10, 0));
+            Ui.WaitFor(() => form.Width == 1000, "the minimum width");
 
             // ✕ closes the window (— asks the window manager to minimise it, and Xvfb has none).
             var close = Ui.Run(() => topBar.Controls.OfType<Button>().OrderBy(b => b.Left).Last());

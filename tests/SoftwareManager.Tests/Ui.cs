@@ -37,17 +37,25 @@ namespace SoftwareManager.Tests
 
         public static void Run(Action action) => Pump.Invoke(action);
 
-        /// <summary>Opens the main window as Program does and waits until the catalogue is loaded.</summary>
+        /// <summary>
+        /// Opens the main window as Program does and waits until the catalogue is loaded and the
+        /// start's installed-software scan has ended.
+        /// </summary>
         public static MainForm Open(bool reset = true)
         {
             if (reset) Stub.ResetInstalls();
             var form = Run(() =>
             {
                 var f = new MainForm();
+                // The scan ends by refreshing the title (UpdateTitleLabel), which cannot run before
+                // the loading panel hides: the title is blanked then, and set again by that refresh.
+                var loading = Get<Panel>(f, "_loadingPanel");
+                loading.VisibleChanged += (s, e) => { if (!loading.Visible) Get<Label>(f, "_titleLabel").Text = ""; };
                 f.Show();
                 return f;
             });
-            WaitFor(() => Get<AppConfig>(form, "_config") != null && !Get<Panel>(form, "_loadingPanel").Visible, "catalogue loaded");
+            WaitFor(() => Get<AppConfig>(form, "_config") != null && !Get<Panel>(form, "_loadingPanel").Visible
+                && Get<Label>(form, "_titleLabel").Text == Get<string>(form, "_currentCategory"), "catalogue loaded and scanned");
             return form;
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
@@ -11,22 +12,43 @@ namespace SoftwareManager.Tests
     {
         private static string Status(MainForm form) => Ui.Text(Ui.Get<Label>(form, "_statusLabel"));
 
+        /// <summary>Opens the ☰ menu and, once it is shown, clicks one of its items on the screen.</summary>
+        private static void ChooseFromMenu(MainForm form, string item)
+        {
+            var spy = new MenuSpy();
+            Ui.Run(() => Application.AddMessageFilter(spy));
+            try
+            {
+                Ui.Call(Ui.Get<Button>(form, "_menuBtn"), "OnClick", EventArgs.Empty);
+                Ui.WaitFor(() => spy.Menu != null && spy.Menu.Visible, "the ☰ menu");
+                Ui.ClickScreen(Ui.Run(() =>
+                {
+                    Rectangle bounds = spy.Menu.Items.Cast<ToolStripItem>().Single(i => i.Text == item).Bounds;
+                    return spy.Menu.PointToScreen(new Point(bounds.X + bounds.Width / 2, bounds.Y + bounds.Height / 2));
+                }));
+            }
+            finally
+            {
+                Ui.Run(() => Application.RemoveMessageFilter(spy));
+            }
+        }
+
+        /// <summary>Finds the ☰ menu, which MainForm keeps nowhere, by the messages of its window.</summary>
+        private class MenuSpy : IMessageFilter
+        {
+            public ContextMenuStrip Menu;
+
+            public bool PreFilterMessage(ref Message m)
+            {
+                Menu = Menu ?? Control.FromHandle(m.HWnd) as ContextMenuStrip;
+                return false;
+            }
+        }
+
         private static void CheckForUpdates(MainForm form, string expectedStatusStart)
         {
-            // The start's installed-software scan ends by rewriting the status line, which may
-            // land just after the check's answer: then the check is made again.
-            for (int attempt = 1; ; attempt++)
-            {
-                Ui.Call(form, "CheckForUpdates");
-                try
-                {
-                    Ui.WaitFor(() => Status(form).StartsWith(expectedStatusStart), expectedStatusStart, 10);
-                    return;
-                }
-                catch (TimeoutException) when (attempt < 3)
-                {
-                }
-            }
+            ChooseFromMenu(form, "检查更新");
+            Ui.WaitFor(() => Status(form).StartsWith(expectedStatusStart), expectedStatusStart);
         }
 
         [Fact]
@@ -81,7 +103,8 @@ namespace SoftwareManager.Tests
             {
                 CheckForUpdates(form, "发现新版本 v9.9.0");
                 Ui.Click(Ui.Get<Button>(form, "_statusUpgradeBtn"));
-                Assert.True(Ui.Run(() => Ui.Get<ProgressBar>(form, "_statusProgressBar").Visible));
+                var progress = Ui.Get<ProgressBar>(form, "_statusProgressBar");
+                Ui.WaitFor(() => Status(form).StartsWith("正在下载更新... ") && progress.Visible && progress.Value > 0, "download progress");
 
                 // cmd.exe is the host's door here: update.bat is written and cannot be started.
                 Ui.WaitFor(() => Ui.Dialog("下载完成") != null, "the hand-over to update.bat");
@@ -101,10 +124,7 @@ namespace SoftwareManager.Tests
             var form = Ui.Open();
             try
             {
-                var menu = Ui.Get<Button>(form, "_menuBtn");
-                Ui.Call(menu, "OnClick", EventArgs.Empty);
-                // The menu opens under ☰: 检查更新, then 关于.
-                Ui.ClickScreen(Ui.Run(() => menu.PointToScreen(new Point(30, menu.Height + 34))));
+                ChooseFromMenu(form, "关于");
                 Ui.WaitFor(() => Ui.Dialog("关于") != null, "关于");
                 Ui.CloseDialog(Ui.Dialog("关于"));
             }
