@@ -129,6 +129,7 @@ namespace SoftwareManager
                         cloud.AddLine(cx + 18, cy + 2, cx - 16, cy + 2);
 
                         g.DrawPath(pen, cloud);
+                        cloud.Dispose();
 
                         using (Pen xPen = new Pen(Color.White, 2.5f))
                         {
@@ -560,12 +561,13 @@ namespace SoftwareManager
                 UpdateInstallAllButton();
             };
 
+            // A footer made again while the set is installing keeps the cancel state of its button.
             var installBtn = new NoFocusButton
             {
-                Text = "一键安装(K)",
+                Text = _isInstallingRecommended ? "一键取消(C)" : "一键安装(K)",
                 Size = new Size(124, 32),
                 FlatStyle = FlatStyle.Flat,
-                BackColor = ColorPrimary,
+                BackColor = _isInstallingRecommended ? ColorDanger : ColorPrimary,
                 ForeColor = Color.White,
                 Font = new Font("微软雅黑", 10f, FontStyle.Bold),
                 Cursor = Cursors.Hand
@@ -725,10 +727,12 @@ namespace SoftwareManager
                 // Matching by name ignores case. An item with no match still gets a card, with a
                 // null software entry.
                 var sw = _allSoftware.FirstOrDefault(s => s.Name.Equals(item.Name, StringComparison.OrdinalIgnoreCase));
-                if (sw != null)
+                if (sw != null && sw.Status != SoftwareStatus.Preparing && sw.Status != SoftwareStatus.Downloading &&
+                    sw.Status != SoftwareStatus.Downloaded && sw.Status != SoftwareStatus.Installing)
                 {
-                    // Detection here runs synchronously on the UI thread, once per matched item.
-                    // It sets the status to Installed or NotInstalled either way.
+                    // Detection here runs synchronously on the UI thread, once per matched item
+                    // that is not on its way through a download or install. It sets the status to
+                    // Installed or NotInstalled either way.
                     string version = InstalledDetectionService.Detect(sw.Name);
                     if (!string.IsNullOrEmpty(version))
                     {

@@ -249,11 +249,11 @@ namespace SoftwareManager
                 // The progress handler is detached before calling CancelDownload so that a final
                 // Downloading event raised during the cancel cannot repaint the card as in
                 // progress.
-                if (_progressHandlers == null) _progressHandlers = new Dictionary<string, EventHandler<DownloadProgressEventArgs>>();
+                if (_progressHandlers == null) _progressHandlers = new ConcurrentDictionary<string, EventHandler<DownloadProgressEventArgs>>();
                 if (_progressHandlers.TryGetValue(sw.Name, out var oldHandler) && _downloadManager != null)
                 {
                     _downloadManager.ProgressChanged -= oldHandler;
-                    _progressHandlers.Remove(sw.Name);
+                    _progressHandlers.TryRemove(sw.Name, out _);
                 }
 
                 _downloadManager?.CancelDownload(sw.Name);
@@ -391,13 +391,13 @@ namespace SoftwareManager
                         // 主动摘除进度事件订阅，防止 Downloader 侧取消后发出残留事件把状态覆盖为"下载中"
                         if (_downloadManager != null)
                             _downloadManager.ProgressChanged -= progressHandler;
-                        _progressHandlers?.Remove(sw.Name);
+                        _progressHandlers?.TryRemove(sw.Name, out _);
                     }
                 }));
             };
 
             // 存储 handler 引用到字典
-            if (_progressHandlers == null) _progressHandlers = new Dictionary<string, EventHandler<DownloadProgressEventArgs>>();
+            if (_progressHandlers == null) _progressHandlers = new ConcurrentDictionary<string, EventHandler<DownloadProgressEventArgs>>();
             _progressHandlers[sw.Name] = progressHandler;
 
             // 方法级变量：用于在任务内部识别自身（避免 action 在未赋值时捕获）
@@ -547,20 +547,21 @@ namespace SoftwareManager
                 {
                     // 下载阶段被取消
                     Logger.Info($"[装机必备] 下载已取消: {sw.Name}");
-                    // This handler runs on a pool thread and touches the status label and counter
-                    // without marshalling to the UI thread, unlike the sibling handlers.
-                    if (_statusLabel != null)
+                    this.BeginInvoke((Action)(() =>
                     {
-                        _statusLabel.Text = $"安装详情: {sw.Name} 下载未完成，已取消下载";
-                        _statusLabel.ForeColor = ColorDanger;
-                    }
-                    _installingRecommendedCount--;
-                    if (_installingRecommendedCount <= 0)
-                    {
-                        _installingRecommendedCount = 0;
-                        _isInstallingRecommended = false;
-                        this.BeginInvoke((Action)(RestoreInstallAllButton));
-                    }
+                        if (_statusLabel != null)
+                        {
+                            _statusLabel.Text = $"安装详情: {sw.Name} 下载未完成，已取消下载";
+                            _statusLabel.ForeColor = ColorDanger;
+                        }
+                        _installingRecommendedCount--;
+                        if (_installingRecommendedCount <= 0)
+                        {
+                            _installingRecommendedCount = 0;
+                            _isInstallingRecommended = false;
+                            RestoreInstallAllButton();
+                        }
+                    }));
                 }
                 catch (Exception ex)
                 {
@@ -597,10 +598,9 @@ namespace SoftwareManager
                     if (semaphoreAcquired)
                         _downloadSemaphoreRecommended.Release();
                     // Queue and active-download entries are removed on every exit path; the
-                    // install-queue entry added by the success path is also removed here, so a
-                    // cancel that arrives after this point no longer finds it in that table.
+                    // install-queue entry added by the success path stays until EnqueueInstall
+                    // ends, so a cancel while the item waits to install still finds it.
                     _queueCts.TryRemove(sw.Name, out _);
-                    _installQueueCts.TryRemove(sw.Name, out _);
                     byte _dl;
                     _activeDownloadNames.TryRemove(sw.Name, out _dl);
                     // Only the entry that still points at this task is removed, so a newer run for
@@ -658,6 +658,13 @@ namespace SoftwareManager
                             {
                                 _statusLabel.Text = $"安装详情: {sw.Name} 安装未开始，已取消";
                                 _statusLabel.ForeColor = ColorDanger;
+                            }
+                            _installingRecommendedCount--;
+                            if (_installingRecommendedCount <= 0)
+                            {
+                                _installingRecommendedCount = 0;
+                                _isInstallingRecommended = false;
+                                RestoreInstallAllButton();
                             }
                         }));
                         return;
@@ -747,13 +754,16 @@ namespace SoftwareManager
                     // The install slot and the installing count are settled here because this path
                     // returns before the exit-watcher task exists.
                     _installSemaphoreRecommended.Release();
-                    _installingRecommendedCount--;
-                    if (_installingRecommendedCount <= 0)
+                    this.BeginInvoke((Action)(() =>
                     {
-                        _installingRecommendedCount = 0;
-                        _isInstallingRecommended = false;
-                        this.BeginInvoke((Action)(RestoreInstallAllButton));
-                    }
+                        _installingRecommendedCount--;
+                        if (_installingRecommendedCount <= 0)
+                        {
+                            _installingRecommendedCount = 0;
+                            _isInstallingRecommended = false;
+                            RestoreInstallAllButton();
+                        }
+                    }));
                     return;
                 }
 
@@ -832,6 +842,7 @@ namespace SoftwareManager
                     Logger.Info($"[装机必备] 安装退出码: {sw.Name}, exitCode={exitCodeStr}, success={success}");
 
                     _runningInstallProcesses.TryRemove(sw.Name, out _);
+                    process.Dispose();
                     this.BeginInvoke((Action)(() =>
                     {
                         OnSilentInstallComplete(sw, installBtn, nameLabel, versionLabel, success ? 0 : 1);
@@ -840,13 +851,16 @@ namespace SoftwareManager
                     // Released only after completion is posted, so the next queued install starts
                     // after this card has been updated.
                     _installSemaphoreRecommended.Release();
-                    _installingRecommendedCount--;
-                    if (_installingRecommendedCount <= 0)
+                    this.BeginInvoke((Action)(() =>
                     {
-                        _installingRecommendedCount = 0;
-                        _isInstallingRecommended = false;
-                        this.BeginInvoke((Action)(RestoreInstallAllButton));
-                    }
+                        _installingRecommendedCount--;
+                        if (_installingRecommendedCount <= 0)
+                        {
+                            _installingRecommendedCount = 0;
+                            _isInstallingRecommended = false;
+                            RestoreInstallAllButton();
+                        }
+                    }));
                 });
             }
             catch (Exception ex)
@@ -857,13 +871,16 @@ namespace SoftwareManager
                     OnSilentInstallComplete(sw, installBtn, nameLabel, versionLabel, -1);
                 }));
                 _installSemaphoreRecommended.Release();
-                _installingRecommendedCount--;
-                if (_installingRecommendedCount <= 0)
+                this.BeginInvoke((Action)(() =>
                 {
-                    _installingRecommendedCount = 0;
-                    _isInstallingRecommended = false;
-                    this.BeginInvoke((Action)(RestoreInstallAllButton));
-                }
+                    _installingRecommendedCount--;
+                    if (_installingRecommendedCount <= 0)
+                    {
+                        _installingRecommendedCount = 0;
+                        _isInstallingRecommended = false;
+                        RestoreInstallAllButton();
+                    }
+                }));
             }
         }
 

@@ -304,7 +304,7 @@ namespace SoftwareManager
             {
                 // Starting the software again clears its earlier-cancel marks, so its button no
                 // longer shows the "重新…" state.
-                if (_canceledInstallNames.Contains(task.Item1.Name))
+                if (_canceledInstallNames.Contains(task.Item1.Name) || _canceledUpgradeNames.Contains(task.Item1.Name))
                 {
                     _canceledInstallNames.Remove(task.Item1.Name);
                     _canceledUpgradeNames.Remove(task.Item1.Name);

@@ -21,7 +21,8 @@ namespace SoftwareManager
     {
         private void StatusUpgradeBtn_Click(object s, EventArgs e)
         {
-            if (_latestUpdateInfo == null)
+            // While an update is downloading (its progress bar shown), a second click does nothing.
+            if (_latestUpdateInfo == null || _statusProgressBar.Visible)
                 return;
 
             DownloadAndInstallUpdate(_latestUpdateInfo);
@@ -159,7 +160,7 @@ namespace SoftwareManager
                 Font = new Font("Microsoft YaHei", 16, FontStyle.Bold),
                 ForeColor = ColorTextPrimary,
                 AutoSize = true,
-                Text = "无法连接服务器",
+                Text = errorText,
                 Name = "loadFailureLabel"
             };
             card.Controls.Add(titleLabel);

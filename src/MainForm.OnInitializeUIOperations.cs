@@ -90,7 +90,9 @@ namespace SoftwareManager
             };
             _searchBox.TextChanged += (s, e) =>
             {
-                if (_searchBox.Text == "搜索软件...") return;
+                // The placeholder, and a text that leaves the keyword as it is (such as the
+                // placeholder cleared on focus), start no new search.
+                if (_searchBox.Text == "搜索软件..." || _searchBox.Text.Trim() == _searchKeyword) return;
                 _searchKeyword = _searchBox.Text.Trim();
                 _currentPage = 1;
                 FilterAndDisplay();
@@ -118,10 +120,10 @@ namespace SoftwareManager
                 var cx = _topBarPanel.ClientSize.Width;
                 var bs = btnSize;
                 // Closing the right edge from the panel's client width keeps the three window
-                // buttons pinned right: close sits rightMargin (10) from the edge, min 8 px past
-                // one button width, and menu 16 px past two widths.
+                // buttons pinned right where they were created: close sits rightMargin (10) from
+                // the edge, and min and menu each 3 px left of the button to their right.
                 closeBtn.Left = cx - bs - rightMargin;
-                minBtn.Left = cx - bs * 2 - 8;
+                minBtn.Left = cx - bs * 2 - rightMargin - 3;
                 menuBtn.Left = cx - bs * 3 - 16;
 
                 if (_searchBox != null && _searchBox.Parent != null)
@@ -200,10 +202,9 @@ namespace SoftwareManager
                             // creep once the minimum is hit; e.g. a 700 px tall window dragged
                             // down 80 px clamps deltaY to 50.
                             if (newHeightTop < minHeight) deltaY = _resizeStartFormSize.Height - minHeight;
-                            // Past the maximum the delta is reset to zero, so the window snaps
-                            // back to its starting height and top instead of stopping at the
-                            // limit.
-                            if (newHeightTop > maxHeight) deltaY = 0;
+                            // Past the maximum the delta is clamped the same way, so the window
+                            // stops at the limit.
+                            if (newHeightTop > maxHeight) deltaY = _resizeStartFormSize.Height - maxHeight;
                             this.Height = Math.Max(minHeight, Math.Min(maxHeight, _resizeStartFormSize.Height - deltaY));
                             this.Top = _resizeStartLocation.Y + deltaY;
                             break;
@@ -213,7 +214,7 @@ namespace SoftwareManager
                         case ResizeDirection.Left:
                             var newWidthLeft = _resizeStartFormSize.Width - deltaX;
                             if (newWidthLeft < minWidth) deltaX = _resizeStartFormSize.Width - minWidth;
-                            if (newWidthLeft > maxWidth) deltaX = 0;
+                            if (newWidthLeft > maxWidth) deltaX = _resizeStartFormSize.Width - maxWidth;
                             this.Width = Math.Max(minWidth, Math.Min(maxWidth, _resizeStartFormSize.Width - deltaX));
                             // Left-edge resizing shifts Left by the same clamped delta as the
                             // width shrinks, keeping the right edge fixed.
@@ -226,9 +227,9 @@ namespace SoftwareManager
                             var newWidthTL = _resizeStartFormSize.Width - deltaX;
                             var newHeightTL = _resizeStartFormSize.Height - deltaY;
                             if (newWidthTL < minWidth) deltaX = _resizeStartFormSize.Width - minWidth;
-                            if (newWidthTL > maxWidth) deltaX = 0;
+                            if (newWidthTL > maxWidth) deltaX = _resizeStartFormSize.Width - maxWidth;
                             if (newHeightTL < minHeight) deltaY = _resizeStartFormSize.Height - minHeight;
-                            if (newHeightTL > maxHeight) deltaY = 0;
+                            if (newHeightTL > maxHeight) deltaY = _resizeStartFormSize.Height - maxHeight;
                             this.Width = Math.Max(minWidth, Math.Min(maxWidth, _resizeStartFormSize.Width - deltaX));
                             this.Height = Math.Max(minHeight, Math.Min(maxHeight, _resizeStartFormSize.Height - deltaY));
                             this.Left = _resizeStartLocation.X + deltaX;
@@ -241,9 +242,9 @@ namespace SoftwareManager
                             // needs a negative delta of minWidth minus the start width, since the
                             // width grows with deltaX.
                             if (newWidthTR < minWidth) deltaX = minWidth - _resizeStartFormSize.Width;
-                            if (newWidthTR > maxWidth) deltaX = 0;
+                            if (newWidthTR > maxWidth) deltaX = maxWidth - _resizeStartFormSize.Width;
                             if (newHeightTR < minHeight) deltaY = _resizeStartFormSize.Height - minHeight;
-                            if (newHeightTR > maxHeight) deltaY = 0;
+                            if (newHeightTR > maxHeight) deltaY = _resizeStartFormSize.Height - maxHeight;
                             this.Width = Math.Max(minWidth, Math.Min(maxWidth, _resizeStartFormSize.Width + deltaX));
                             this.Height = Math.Max(minHeight, Math.Min(maxHeight, _resizeStartFormSize.Height - deltaY));
                             this.Top = _resizeStartLocation.Y + deltaY;
@@ -252,11 +253,11 @@ namespace SoftwareManager
                             var newWidthBL = _resizeStartFormSize.Width - deltaX;
                             var newHeightBL = _resizeStartFormSize.Height + deltaY;
                             if (newWidthBL < minWidth) deltaX = _resizeStartFormSize.Width - minWidth;
-                            if (newWidthBL > maxWidth) deltaX = 0;
+                            if (newWidthBL > maxWidth) deltaX = _resizeStartFormSize.Width - maxWidth;
                             // For the bottom side the height grows with deltaY, so the clamped
                             // delta is minHeight minus the start height.
                             if (newHeightBL < minHeight) deltaY = minHeight - _resizeStartFormSize.Height;
-                            if (newHeightBL > maxHeight) deltaY = 0;
+                            if (newHeightBL > maxHeight) deltaY = maxHeight - _resizeStartFormSize.Height;
                             this.Width = Math.Max(minWidth, Math.Min(maxWidth, _resizeStartFormSize.Width - deltaX));
                             this.Height = Math.Max(minHeight, Math.Min(maxHeight, _resizeStartFormSize.Height + deltaY));
                             this.Left = _resizeStartLocation.X + deltaX;
@@ -481,6 +482,8 @@ namespace SoftwareManager
 
             try
             {
+                // The old buttons are disposed, which also removes them from the container.
+                foreach (var old in container.Controls.Cast<Control>().ToList()) old.Dispose();
                 container.Controls.Clear();
                 // The recommend button is kept in the list because it is not rebuilt here; every
                 // other category button is recreated below.
@@ -825,6 +828,7 @@ namespace SoftwareManager
                         {
                             var cachedImg = Image.FromStream(ms);
                             var resizedImg = new Bitmap(cachedImg, 24, 24);
+                            cachedImg.Dispose();
                             if (btn.InvokeRequired)
                             {
                                 // Image swaps run on the UI thread, so the old icon is disposed
@@ -857,6 +861,7 @@ namespace SoftwareManager
                     {
                         var origImg = Image.FromStream(ms);
                         var resizedImg = new Bitmap(origImg, 24, 24);
+                        origImg.Dispose();
                         if (btn.InvokeRequired)
                         {
                             btn.Invoke(new System.Action(() =>

@@ -92,7 +92,7 @@ namespace SoftwareManager
                                         "tasklist /FI \"IMAGENAME eq {4}\" 2>nul | find /I \"{4}\" > nul\r\n" +
                                         "if not errorlevel 1 goto waitloop\r\n" +
                                         "copy /Y \"{0}\" \"{1}\"\r\n" +
-                                        "if errorlevel 1 (echo 更新失败,请检查权限 & pause & exit /b 1)\r\n" +
+                                        "if errorlevel 1 (echo 更新失败,请检查权限 & exit /b 1)\r\n" +
                                         "start \"\" \"{2}\"\r\n" +
                                         "del \"{3}\"\r\n" +
                                         "del \"%~f0\"\r\n",
@@ -120,6 +120,8 @@ namespace SoftwareManager
                                 catch (Exception ex)
                                 {
                                     MessageBox.Show("更新已下载到:\n" + updatePath + "\n\n启动安装器失败: " + ex.Message + "\n请手动运行安装程序。", "下载完成", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                                    upgradeBtn.Enabled = true;
+                                    checkBtn.Enabled = true;
                                     return;
                                 }
                                 await Task.Delay(500);
@@ -299,7 +301,7 @@ namespace SoftwareManager
                             "tasklist /FI \"IMAGENAME eq {4}\" 2>nul | find /I \"{4}\" > nul\r\n" +
                             "if not errorlevel 1 goto waitloop\r\n" +
                             "copy /Y \"{0}\" \"{1}\"\r\n" +
-                            "if errorlevel 1 (echo 更新失败,请检查权限 & pause & exit /b 1)\r\n" +
+                            "if errorlevel 1 (echo 更新失败,请检查权限 & exit /b 1)\r\n" +
                             "start \"\" \"{2}\"\r\n" +
                             "del \"{3}\"\r\n" +
                             "del \"%~f0\"\r\n",
@@ -342,6 +344,11 @@ namespace SoftwareManager
                         {
                             _statusProgressBar.Visible = false;
                         }
+                        if (_statusUpgradeIcon != null)
+                        {
+                            _statusUpgradeIcon.Visible = true;
+                        }
+                        _statusUpgradeBtn.Visible = true;
                     });
                 }
                 finally
@@ -408,9 +415,7 @@ namespace SoftwareManager
                 string iconPath = exePath;
                 string desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
                 CreateShortcut(desktop, shortcutName, exePath, iconPath);
-                string publicDesktop = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                    "Microsoft\\Windows\\Desktop");
+                string publicDesktop = Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory);
                 if (Directory.Exists(publicDesktop))
                 {
                     CreateShortcut(publicDesktop, shortcutName, exePath, iconPath);

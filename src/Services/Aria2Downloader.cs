@@ -99,6 +99,8 @@ namespace SoftwareManager.Services
         {
             return Task.Run(() =>
             {
+                // A cancel mark left from an earlier run does not apply to this one.
+                _cancelled.TryRemove(software.Name, out _);
                 if (string.IsNullOrEmpty(software.DownloadUrl))
                 {
                     OnProgress(new DownloadProgressEventArgs
@@ -165,7 +167,17 @@ namespace SoftwareManager.Services
                         Message = "主路径失败，尝试备用路径..."
                     });
 
-                    bool backupSuccess = DownloadSync(software, filePath, autoRunInstaller, suppressFailureEvent: false);
+                    bool backupSuccess;
+                    try
+                    {
+                        backupSuccess = DownloadSync(software, filePath, autoRunInstaller, suppressFailureEvent: false);
+                    }
+                    finally
+                    {
+                        // 恢复原始 URL（不影响列表显示；取消时同样恢复）
+                        software.DownloadUrl = originalDownloadUrl;
+                        software.FileName = originalFileName;
+                    }
 
                     if (backupSuccess)
                     {
@@ -175,10 +187,6 @@ namespace SoftwareManager.Services
                     {
                         AppLogger.Log($"[主备切换] {software.Name} 备用路径下载也失败，主备URL都不可用");
                     }
-
-                    // 恢复原始 URL（不影响列表显示）
-                    software.DownloadUrl = originalDownloadUrl;
-                    software.FileName = originalFileName;
                 }
                 else if (!success)
                 {
@@ -268,7 +276,7 @@ namespace SoftwareManager.Services
                     StandardErrorEncoding = Encoding.UTF8,
                 };
 
-                var process = new Process { StartInfo = psi, EnableRaisingEvents = true };
+                using var process = new Process { StartInfo = psi, EnableRaisingEvents = true };
                 bool started = false;
 
                 // 计时 Process.Start 耗时（独立 Stopwatch，不影响 totalSw）
@@ -306,6 +314,10 @@ namespace SoftwareManager.Services
                 }
 
                 _tasks[software.Name] = process;
+                // A cancel that came before the process was tracked (e.g. during the engine
+                // warm-up) only left its mark; it is carried out now.
+                if (_cancelled.ContainsKey(software.Name))
+                    CancelDownload(software.Name);
 
                 var progressRegex = new Regex(@"\((\d+)%\)", RegexOptions.Compiled);
                 var speedRegex = new Regex(@"DL:([\d.]+\S*)", RegexOptions.Compiled);
@@ -600,7 +612,7 @@ namespace SoftwareManager.Services
                 software.Status = SoftwareStatus.Installing;
                 OnProgress(new DownloadProgressEventArgs { SoftwareName = software.Name, Status = SoftwareStatus.Installing, Message = "正在安装..." });
                 var pi = new ProcessStartInfo { FileName = filePath, UseShellExecute = true };
-                Process proc = Process.Start(pi);
+                using Process proc = Process.Start(pi);
                 if (proc != null)
                 {
                     FileHelper.AppendAllText(logFile, "  等待安装进程退出...\n");
@@ -608,7 +620,7 @@ namespace SoftwareManager.Services
                     FileHelper.AppendAllText(logFile, "  安装进程已退出\n");
 
                     // 安装框架（NSIS 等）启动后可能另起实际的安装子进程，
-                    // 因此必须等新进程全部退出，再去读注册表。
+                    // 因此必须等这些子孙进程全部退出，再去读注册表。
                     FileHelper.AppendAllText(logFile, "  开始等待进程树退出...\n");
                     WaitForProcessTreeExit(proc.Id, TimeSpan.FromMinutes(5));
                     FileHelper.AppendAllText(logFile, "  进程树已退出\n");
@@ -759,7 +771,7 @@ namespace SoftwareManager.Services
         ///
         /// 策略：
         /// <br/>先记录等待开始时系统已有的进程；每 1.5 秒检查一次根进程，
-        /// <br/>根进程退出后若已没有新进程在跑则视为安装完成；
+        /// <br/>根进程退出后若已没有它的子孙进程（新进程中）在跑则视为安装完成；
         /// <br/>总体等待超过 180 秒或达到 timeout 时结束等待。
         /// </summary>
         private static void WaitForProcessTreeExit(int rootPid, TimeSpan timeout)
@@ -794,13 +806,14 @@ namespace SoftwareManager.Services
                     FileHelper.AppendAllText(logFile, $"    原进程已退出，仍在运行的新进程数={newProcessNames.Count}: " +
                         string.Join(", ", newProcessNames) + "\n");
 
-                    if (newProcessNames.Count == 0)
+                    // 新进程里只有根进程的子孙进程才算安装工作
+                    if (newProcessNames.Count == 0 || !HttpClientDownloader.HasActiveDescendant(rootPid))
                     {
                         // 没有新进程在跑了，安装工作已完成
                         FileHelper.AppendAllText(logFile, $"    没有新进程在跑（安装完成），退出等待\n");
                         break;
                     }
-                    // 有新进程在跑 → 根进程退出了但安装还在继续，继续等
+                    // 有子孙进程在跑 → 根进程退出了但安装还在继续，继续等
                 }
 
                 // 还在等：继续轮询

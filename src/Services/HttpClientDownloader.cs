@@ -157,7 +157,9 @@ namespace SoftwareManager.Services
                 {
                     await DownloadSingleAsync(software, filePath, autoRunInstaller, cts.Token);
                 }
-                catch (Exception primaryEx) when (!(primaryEx is OperationCanceledException))
+                // A timeout of the HTTP client is also an OperationCanceledException; only the
+                // user's cancel (the token) skips the backup URL.
+                catch (Exception primaryEx) when (!cts.Token.IsCancellationRequested)
                 {
                     // 主路径失败，如果有备用下载链接就切换
                     if (software.DownloadUrl == originalDownloadUrl &&
@@ -177,7 +179,7 @@ namespace SoftwareManager.Services
                     throw;
                 }
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (cts.Token.IsCancellationRequested)
             {
                 software.Status = SoftwareStatus.Failed;
                 OnProgress(new DownloadProgressEventArgs
@@ -372,7 +374,7 @@ namespace SoftwareManager.Services
                     WorkingDirectory = Path.GetDirectoryName(filePath)
                 };
 
-                Process proc = Process.Start(psi);
+                using Process proc = Process.Start(psi);
                 int exitCode = 0;
                 if (proc != null)
                 {
@@ -481,7 +483,8 @@ namespace SoftwareManager.Services
 
         private static bool IsSameVersion(string a, string b)
         {
-            Func<string, string> norm = v => v.Trim().TrimStart('v', 'V').TrimStart('.', '0').TrimEnd('0', '.');
+            // Only whole trailing ".0" parts are dropped, so 1.0 equals 1 but 1.10 does not equal 1.1.
+            Func<string, string> norm = v => System.Text.RegularExpressions.Regex.Replace(v.Trim().TrimStart('v', 'V'), @"(\.0)+$", "");
             if (string.IsNullOrEmpty(a) || string.IsNullOrEmpty(b)) return false;
             return string.Equals(norm(a), norm(b), StringComparison.OrdinalIgnoreCase);
         }
@@ -497,7 +500,7 @@ namespace SoftwareManager.Services
             }
         }
 
-        private static bool HasActiveDescendant(int parentPid)
+        internal static bool HasActiveDescendant(int parentPid)
         {
             try
             {

@@ -18,7 +18,7 @@ namespace SoftwareManager.Services
     public class IconCacheService
     {
         private readonly string _cacheDir;
-        private readonly Dictionary<string, Image> _memoryCache = new Dictionary<string, Image>();
+        private readonly ConcurrentDictionary<string, Image> _memoryCache = new ConcurrentDictionary<string, Image>();
         private static readonly HttpClient _httpClient = HttpClientDefaults.Create(30);
 
         public IconCacheService()

@@ -66,15 +66,22 @@ namespace SoftwareManager.Services
                 // A JSON "null" deserializes to null, so it falls back to an empty list as well.
                 _cache = JsonConvert.DeserializeObject<List<PortableEntry>>(json) ?? new List<PortableEntry>();
             }
-            catch (Exception)
+            catch (JsonException)
             {
                 _cache = new List<PortableEntry>();
+            }
+            catch (Exception)
+            {
+                // A file that cannot be read now (e.g. briefly locked) is not cached, so the next
+                // Load reads it again, and Save does not write over it.
+                return new List<PortableEntry>();
             }
             return _cache;
         }
 
         private static void Save()
         {
+            if (_cache == null) return;
             try
             {
                 string json = JsonConvert.SerializeObject(_cache ?? new List<PortableEntry>(), Formatting.Indented);

@@ -1,3 +1,5 @@
+using System.IO;
+using System.Reflection;
 using SoftwareManager.Services;
 using Xunit;
 
@@ -52,6 +54,22 @@ namespace SoftwareManager.Tests
             PortableStateService.RemoveRecord("portaTest");
             Assert.False(PortableStateService.IsRecorded("PortaTest"));
             Assert.Equal("", PortableStateService.GetRecordedVersion("PortaTest"));
+        }
+
+        [Fact]
+        public void PortableState_FileLockedAtTheFirstLoad_IsReadAgainNotWrittenOver()
+        {
+            var cache = typeof(PortableStateService).GetField("_cache", BindingFlags.NonPublic | BindingFlags.Static);
+            PortableStateService.RecordInstalled("PortaKeep", "PortaKeep_1.0.exe", "1.0");
+            cache.SetValue(null, null);   // the program starts again
+            using (new FileStream(PortableStateService.StateFilePath, FileMode.Open, FileAccess.Read, FileShare.None))
+                Assert.False(PortableStateService.IsRecorded("PortaKeep"));
+            PortableStateService.RecordInstalled("PortaNew", "PortaNew_1.0.exe", "1.0");
+            cache.SetValue(null, null);
+            Assert.True(PortableStateService.IsRecorded("PortaKeep"));
+            Assert.True(PortableStateService.IsRecorded("PortaNew"));
+            PortableStateService.RemoveRecord("PortaKeep");
+            PortableStateService.RemoveRecord("PortaNew");
         }
     }
 }

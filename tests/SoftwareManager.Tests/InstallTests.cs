@@ -148,16 +148,21 @@ namespace SoftwareManager.Tests
             }
         }
 
-        [Fact]
-        public void Upgrade_InstalledOlderVersion_InstallsTheNewOne()
+        [Theory]
+        [InlineData("常用软件", "UpTool", "1.0.0", "2.0.0")]
+        [InlineData("系统工具", "SysTool10", "1.1", "1.10")]   // 1.10 is another version than 1.1
+        public void Upgrade_InstalledOlderVersion_InstallsTheNewOne(string category, string name, string installed, string offered)
         {
-            var form = OpenCategory("常用软件");
+            Stub.ResetInstalls();
+            Stub.Install(name + "_" + installed);
+            var form = Ui.Open(reset: false);
             try
             {
-                Assert.Equal("1.0.0", Ui.Software(form, "UpTool").InstalledVersion);
-                Assert.Equal("升级", Ui.Text(Ui.ActionButton(Ui.Card(form, "UpTool"))));
-                ClickAndWait(form, "UpTool", "已安装 ▼");
-                Assert.Equal("2.0.0", Ui.Software(form, "UpTool").InstalledVersion);
+                Ui.SelectCategory(form, category);
+                Assert.Equal(installed, Ui.Software(form, name).InstalledVersion);
+                Assert.Equal("升级", Ui.Text(Ui.ActionButton(Ui.Card(form, name))));
+                ClickAndWait(form, name, "已安装 ▼");
+                Assert.Equal(offered, Ui.Software(form, name).InstalledVersion);
             }
             finally
             {

@@ -110,6 +110,12 @@ namespace SoftwareManager.Tests
                     Ui.WaitFor(() => InstallButton(doc).Text == "重新安装", "queued card cancelled");
                     Assert.Equal("下载未完成，已取消", Ui.Run(() => doc.Controls.OfType<Label>().ElementAt(1).Text));
 
+                    // Shown again by a search while it downloads, MediaBox keeps its state.
+                    Ui.Run(() => Ui.Get<TextBox>(form, "_searchBox").Text = "MediaBox");
+                    media = Card(form, "MediaBox");
+                    Assert.Equal(SoftwareStatus.Downloading, Ui.Software(form, "MediaBox").Status);
+                    Assert.StartsWith("v4.2  下载中 ", Ui.Run(() => media.Controls.OfType<Label>().ElementAt(1).Text));
+
                     Assert.Equal("一键取消(C)", Ui.Text(InstallAll(form)));
                     Ui.Click(InstallAll(form));
                     Ui.WaitFor(() => InstallButton(media).Text == "重新安装", "MediaBox cancelled");
