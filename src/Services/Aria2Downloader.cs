@@ -435,7 +435,6 @@ namespace SoftwareManager.Services
 
                 // 进程被强杀且 _tasks 已被 CancelDownload 移除 → 视为用户取消
                 userCancelled = true;
-                process.Dispose();
             }
             catch (OperationCanceledException)
             {
@@ -740,7 +739,7 @@ namespace SoftwareManager.Services
         /// <summary>
         /// 比较两个版本号是否相同（去掉前缀 v 并归一化掉尾部的 0 段）
         /// </summary>
-        private static bool IsSameVersion(string a, string b)
+        internal static bool IsSameVersion(string a, string b)
         {
             if (string.IsNullOrEmpty(a) || string.IsNullOrEmpty(b)) return false;
 

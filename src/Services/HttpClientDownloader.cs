@@ -483,10 +483,9 @@ namespace SoftwareManager.Services
 
         private static bool IsSameVersion(string a, string b)
         {
-            // Only whole trailing ".0" parts are dropped, so 1.0 equals 1 but 1.10 does not equal 1.1.
-            Func<string, string> norm = v => System.Text.RegularExpressions.Regex.Replace(v.Trim().TrimStart('v', 'V'), @"(\.0)+$", "");
-            if (string.IsNullOrEmpty(a) || string.IsNullOrEmpty(b)) return false;
-            return string.Equals(norm(a), norm(b), StringComparison.OrdinalIgnoreCase);
+            // The aria2 engine's rule: only whole trailing "0" parts are dropped, so 1.0 equals 1
+            // but 1.10 does not equal 1.1.
+            return Aria2Downloader.IsSameVersion(a, b);
         }
 
         /// <summary>安装进程退出后，继续轮询直到进程树内所有进程（孙子进程）退出</summary>

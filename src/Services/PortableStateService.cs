@@ -84,7 +84,7 @@ namespace SoftwareManager.Services
             if (_cache == null) return;
             try
             {
-                string json = JsonConvert.SerializeObject(_cache ?? new List<PortableEntry>(), Formatting.Indented);
+                string json = JsonConvert.SerializeObject(_cache, Formatting.Indented);
                 File.WriteAllText(StateFilePath, json, Encoding.UTF8);
             }
             catch (Exception)
