@@ -125,7 +125,7 @@ namespace SoftwareManager
             // Chinese phrases are matched against the raw text, while English phrases are matched
             // against a lower-cased copy so case differences still match.
             string lowerMsg = rawMessage.ToLower();
-            if (rawMessage.Contains("并行配置不正确")) return $"应用程序配置异常，请检查 VC++ 运行库";
+            if (rawMessage.Contains("并行配置不正确")) return "应用程序配置异常，请检查 VC++ 运行库";
             if (rawMessage.Contains("访问被拒绝") || lowerMsg.Contains("access is denied")) return "需要管理员权限";
             if (rawMessage.Contains("找不到文件") || lowerMsg.Contains("could not find")) return "安装文件丢失";
             // The order of these checks matters because the first match wins. A message containing
@@ -168,7 +168,7 @@ namespace SoftwareManager
         {
             // Bumping the generation lets batch work started earlier see that it belongs to a
             // cancelled batch. Interlocked is used because other threads may read this counter.
-            System.Threading.Interlocked.Increment(ref _recommendedBatchGeneration);
+            Interlocked.Increment(ref _recommendedBatchGeneration);
 
             var allCards = new List<Panel>();
             CollectAllCards(_softwareFlowPanel, allCards);
@@ -216,10 +216,6 @@ namespace SoftwareManager
                     _statusLabel.Text = "已取消所有下载/安装";
                     _statusLabel.ForeColor = ColorDanger;
                 }
-
-                BeginInvoke(new Action(() =>
-                {
-                }));
             }
         }
 
@@ -331,7 +327,7 @@ namespace SoftwareManager
 
         #endregion
 
-        #region 创建推荐软件卡片（核心美化）
+        #region 创建软件卡片
 
         /// <summary>
         /// The card's child order is icon, title, optional version, description, meta, progress
@@ -343,7 +339,7 @@ namespace SoftwareManager
             // 卡片容器
             var card = new Panel
             {
-                Size = new Size(_softwareFlowPanel.Width - 48, 108), // 高度增加到 108px
+                Size = new Size(_softwareFlowPanel.Width - 48, 108),
                 Margin = new Padding(0, 0, 0, 12),
                 BackColor = ColorCardBg,
                 Cursor = Cursors.Default,
@@ -389,7 +385,7 @@ namespace SoftwareManager
                 Location = new Point(100, 16),
                 AutoSize = true
             };
-            titleLabel.Paint += (s, e) => e.Graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
+            titleLabel.Paint += (s, e) => e.Graphics.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
             card.Controls.Add(titleLabel);
 
             // 版本（9.5pt 灰色，与名字同行显示，位置 x=名字右侧+10, y=20）
@@ -405,7 +401,7 @@ namespace SoftwareManager
                     Location = new Point(100 + titleLabel.PreferredWidth + 10, 20), // 精确控制：名字右侧+10px
                     AutoSize = true
                 };
-                versionLabel.Paint += (s, e) => e.Graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
+                versionLabel.Paint += (s, e) => e.Graphics.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
                 card.Controls.Add(versionLabel);
             }
 
@@ -419,7 +415,7 @@ namespace SoftwareManager
                 Size = new Size(card.Width - 340, 22),
                 AutoEllipsis = true
             };
-            descLabel.Paint += (s, e) => e.Graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
+            descLabel.Paint += (s, e) => e.Graphics.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
             card.Controls.Add(descLabel);
 
             // 元信息行（位置 y=70）
@@ -432,7 +428,7 @@ namespace SoftwareManager
                 Location = new Point(100, 70),
                 AutoSize = true
             };
-            metaLabel.Paint += (s, e) => e.Graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
+            metaLabel.Paint += (s, e) => e.Graphics.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
             card.Controls.Add(metaLabel);
 
             // 进度条
@@ -457,7 +453,7 @@ namespace SoftwareManager
                 TextAlign = ContentAlignment.MiddleRight,
                 Visible = false
             };
-            statusLabel.Paint += (s, e) => e.Graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
+            statusLabel.Paint += (s, e) => e.Graphics.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
             card.Controls.Add(statusLabel);
 
             // 2. 按钮（圆角，尺寸统一，靠右垂直居中）
@@ -681,12 +677,12 @@ namespace SoftwareManager
                     // 区分是哪一步失败
                     if (_failedUpgradeNames.Contains(sw.Name))
                     {
-                        // With no install version recorded, the failure happened before anything
-                        // was installed, so the button offers the download again.
                         btn.Text = "重试升级";
                     }
                     else if (string.IsNullOrEmpty(sw.InstalledVersion))
                     {
+                        // With no install version recorded, the failure happened before anything
+                        // was installed, so the button offers the download again.
                         btn.Text = "重试下载";
                     }
                     else
@@ -798,7 +794,7 @@ namespace SoftwareManager
         {
             try
             {
-                string dir = SoftwareManager.Utils.DownloadUtils.GetDownloadDir();
+                string dir = DownloadUtils.GetDownloadDir();
                 if (string.IsNullOrEmpty(dir) || !Directory.Exists(dir)) return null;
 
                 string fileName = sw.FileName;

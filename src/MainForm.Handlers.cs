@@ -81,8 +81,6 @@ namespace SoftwareManager
 
         private void ShowErrorPanelCore(string errorText, bool isLoadFailure)
         {
-            DoubleBufferedPanel root;
-
             this._isLoadingVisible = false;
             if (this._loadingPanel != null)
             {
@@ -101,22 +99,15 @@ namespace SoftwareManager
                 return;
             }
 
-            root = new DoubleBufferedPanel
+            var root = new DoubleBufferedPanel
             {
                 BackColor = ColorBg,
-                Dock = System.Windows.Forms.DockStyle.Fill,
+                Dock = DockStyle.Fill,
                 Visible = true,
                 Tag = "loadFailurePanel"
             };
 
-            Panel card;
-            BufferedPanel iconFallback;
-            Label titleLabel;
-            Label subLabel;
-            StyledButton retryBtn;
-            bool isRetrying;
-
-            card = new Panel
+            var card = new Panel
             {
                 BackColor = ColorWhite,
                 Size = new Size(320, 300),
@@ -133,7 +124,7 @@ namespace SoftwareManager
             };
             card.Controls.Add(iconPanel);
 
-            iconFallback = new BufferedPanel
+            var iconFallback = new BufferedPanel
             {
                 BackColor = Color.Transparent,
                 Size = new Size(64, 64),
@@ -155,7 +146,7 @@ namespace SoftwareManager
             };
             iconPanel.Controls.Add(iconFallback);
 
-            titleLabel = new Label
+            var titleLabel = new Label
             {
                 Font = new Font("Microsoft YaHei", 16, FontStyle.Bold),
                 ForeColor = ColorTextPrimary,
@@ -167,7 +158,7 @@ namespace SoftwareManager
 
             bool isBackupConfigFailure = !isLoadFailure && !this.HasOnlineConfig();
             string subText = isBackupConfigFailure ? "备用配置加载失败，请检查本地配置或网络环境" : "请检查网络连接后重试";
-            subLabel = new Label
+            var subLabel = new Label
             {
                 Font = new Font("Microsoft YaHei", 13),
                 ForeColor = ColorTextSecondary,
@@ -177,7 +168,7 @@ namespace SoftwareManager
             };
             card.Controls.Add(subLabel);
 
-            retryBtn = new StyledButton
+            var retryBtn = new StyledButton
             {
                 Text = "重新连接",
                 Font = SingleFont(15, FontStyle.Bold),
@@ -190,7 +181,7 @@ namespace SoftwareManager
                 Location = new Point((card.Width - 130) / 2, 208)
             };
             retryBtn.FlatAppearance.BorderSize = 0;
-            isRetrying = false;
+            bool isRetrying = false;
             retryBtn.Click += async (s, e) =>
             {
                 if (isRetrying)
@@ -327,13 +318,13 @@ namespace SoftwareManager
                 {
                     this.BeginInvoke(new Action(delegate
                     {
-                        sw.Status = SoftwareManager.Models.SoftwareStatus.Failed;
+                        sw.Status = SoftwareStatus.Failed;
                         nameLabel.Text = sw.Name;
-                        nameLabel.ForeColor = MainForm.ColorTextPrimary;
-                        versionLabel.Text = $"安装失败：文件未找到";
-                        versionLabel.ForeColor = MainForm.ColorDanger;
+                        nameLabel.ForeColor = ColorTextPrimary;
+                        versionLabel.Text = "安装失败：文件未找到";
+                        versionLabel.ForeColor = ColorDanger;
                         installBtn.Text = "重新安装";
-                        installBtn.BackColor = MainForm.ColorDanger;
+                        installBtn.BackColor = ColorDanger;
                     }));
                     return false;
                 }
@@ -341,11 +332,11 @@ namespace SoftwareManager
                 var process = SilentInstallHelper.StartInstallProcess(filePath, sw.SilentParams);
                 if (process == null)
                 {
-                    SoftwareManager.Utils.Logger.Info(string.Concat("[没有进程]", sw));
+                    Logger.Info("[没有进程]" + sw);
                     throw new Exception("安装进程启动失败");
                 }
 
-                SoftwareManager.Utils.Logger.Info(string.Concat("[安装进程] 已启动: ", sw.Name, " — ", filePath, " — PID: ", process.Id.ToString()));
+                Logger.Info("[安装进程] 已启动: " + sw.Name + " — " + filePath + " — PID: " + process.Id);
                 
                 this._runningInstallProcesses[sw.Name] = process;
                 
@@ -354,7 +345,7 @@ namespace SoftwareManager
                     try
                     {
                         bool exited = await Task.Run(() => process.WaitForExit(600000));
-                        SoftwareManager.Utils.Logger.Info($"[装机必备] 安装进程 WaitForExit 返回: {sw.Name}, exited={exited}, hasExited={process.HasExited}");
+                        Logger.Info($"[装机必备] 安装进程 WaitForExit 返回: {sw.Name}, exited={exited}, hasExited={process.HasExited}");
                         await Task.Delay(1000);
                         this.BeginInvoke(new Action(delegate
                         {
@@ -374,17 +365,17 @@ namespace SoftwareManager
                             if (!string.IsNullOrEmpty(installedVersion))
                             {
                                 sw.InstalledVersion = installedVersion;
-                                sw.Status = SoftwareManager.Models.SoftwareStatus.Installed;
+                                sw.Status = SoftwareStatus.Installed;
                                 nameLabel.Text = sw.Name;
-                                nameLabel.ForeColor = MainForm.ColorTextPrimary;
+                                nameLabel.ForeColor = ColorTextPrimary;
                                 versionLabel.Text = $"v{installedVersion}  已安装";
-                                versionLabel.ForeColor = MainForm.ColorSuccess;
+                                versionLabel.ForeColor = ColorSuccess;
                                 installBtn.Text = "已安装 ▼";
-                                installBtn.BackColor = MainForm.ColorSuccess;
+                                installBtn.BackColor = ColorSuccess;
                                 if (this._statusLabel != null)
                                 {
                                     this._statusLabel.Text = $"安装详情: {sw.Name} 安装成功";
-                                    this._statusLabel.ForeColor = MainForm.ColorSuccess;
+                                    this._statusLabel.ForeColor = ColorSuccess;
                                 }
                                 this._installingRecommendedCount--;
                                 if (this._installingRecommendedCount <= 0)
@@ -396,17 +387,17 @@ namespace SoftwareManager
                             }
                             else
                             {
-                                sw.Status = SoftwareManager.Models.SoftwareStatus.Failed;
+                                sw.Status = SoftwareStatus.Failed;
                                 nameLabel.Text = sw.Name;
-                                nameLabel.ForeColor = MainForm.ColorTextPrimary;
+                                nameLabel.ForeColor = ColorTextPrimary;
                                 versionLabel.Text = "安装未完成";
-                                versionLabel.ForeColor = MainForm.ColorWarning;
+                                versionLabel.ForeColor = ColorWarning;
                                 installBtn.Text = "重新安装";
-                                installBtn.BackColor = MainForm.ColorDanger;
+                                installBtn.BackColor = ColorDanger;
                                 if (this._statusLabel != null)
                                 {
                                     this._statusLabel.Text = $"安装详情: {sw.Name} 安装未完成";
-                                    this._statusLabel.ForeColor = MainForm.ColorWarning;
+                                    this._statusLabel.ForeColor = ColorWarning;
                                 }
                                 this._installingRecommendedCount--;
                                 if (this._installingRecommendedCount <= 0)
@@ -420,21 +411,21 @@ namespace SoftwareManager
                     }
                     catch (Exception ex)
                     {
-                        SoftwareManager.Utils.Logger.Error("[装机必备] 等待安装进程失败: " + ex.Message);
+                        Logger.Error("[装机必备] 等待安装进程失败: " + ex.Message);
                         this.BeginInvoke(new Action(delegate
                         {
-                            sw.Status = SoftwareManager.Models.SoftwareStatus.Failed;
+                            sw.Status = SoftwareStatus.Failed;
                             nameLabel.Text = sw.Name;
-                            nameLabel.ForeColor = MainForm.ColorTextPrimary;
+                            nameLabel.ForeColor = ColorTextPrimary;
                             versionLabel.Text = "安装失败";
-                            versionLabel.ForeColor = MainForm.ColorDanger;
+                            versionLabel.ForeColor = ColorDanger;
                             installBtn.Text = "重新安装";
-                            installBtn.BackColor = MainForm.ColorDanger;
+                            installBtn.BackColor = ColorDanger;
                             string shortErrorMessage = GetShortErrorMessage(ex.Message);
                             if (this._statusLabel != null)
                             {
                                 this._statusLabel.Text = $"安装详情: {sw.Name} 安装未完成，{shortErrorMessage}";
-                                this._statusLabel.ForeColor = MainForm.ColorDanger;
+                                this._statusLabel.ForeColor = ColorDanger;
                             }
                             this._installingRecommendedCount--;
                             if (this._installingRecommendedCount <= 0)
@@ -449,13 +440,13 @@ namespace SoftwareManager
                     {
                         try
                         {
-                            SoftwareManager.Utils.Logger.Info(string.Concat("[装机必备] 准备释放安装信号量: ", sw.Name));
+                            Logger.Info("[装机必备] 准备释放安装信号量: " + sw.Name);
                             this._installSemaphoreRecommended.Release();
-                            SoftwareManager.Utils.Logger.Info(string.Concat("[装机必备] 安装信号量已释放: ", sw.Name));
+                            Logger.Info("[装机必备] 安装信号量已释放: " + sw.Name);
                         }
                         catch (Exception ex)
                         {
-                            SoftwareManager.Utils.Logger.Error($"[装机必备] 释放安装信号量异常: {sw.Name}, {ex.GetType().Name}");
+                            Logger.Error($"[装机必备] 释放安装信号量异常: {sw.Name}, {ex.GetType().Name}");
                         }
                         try
                         {
@@ -464,7 +455,7 @@ namespace SoftwareManager
                         }
                         catch (Exception ex)
                         {
-                            SoftwareManager.Utils.Logger.Error($"[装机必备] 释放安装进程资源异常: {sw.Name}, {ex.GetType().Name}");
+                            Logger.Error($"[装机必备] 释放安装进程资源异常: {sw.Name}, {ex.GetType().Name}");
                         }
                     }
                 }
@@ -473,21 +464,21 @@ namespace SoftwareManager
             }
             catch (Exception ex)
             {
-                SoftwareManager.Utils.Logger.Error("[装机必备] 安装流程异常: " + ex.Message);
+                Logger.Error("[装机必备] 安装流程异常: " + ex.Message);
                 this.BeginInvoke(new Action(delegate
                 {
-                    sw.Status = SoftwareManager.Models.SoftwareStatus.Failed;
+                    sw.Status = SoftwareStatus.Failed;
                     nameLabel.Text = sw.Name;
-                    nameLabel.ForeColor = MainForm.ColorTextPrimary;
+                    nameLabel.ForeColor = ColorTextPrimary;
                     versionLabel.Text = "安装失败";
-                    versionLabel.ForeColor = MainForm.ColorDanger;
+                    versionLabel.ForeColor = ColorDanger;
                     installBtn.Text = "重新安装";
-                    installBtn.BackColor = MainForm.ColorDanger;
+                    installBtn.BackColor = ColorDanger;
                     string shortErrorMessage = GetShortErrorMessage(ex.Message);
                     if (this._statusLabel != null)
                     {
                         this._statusLabel.Text = $"安装详情: {sw.Name} 安装未完成，{shortErrorMessage}";
-                        this._statusLabel.ForeColor = MainForm.ColorDanger;
+                        this._statusLabel.ForeColor = ColorDanger;
                     }
                     this._installingRecommendedCount--;
                     if (this._installingRecommendedCount <= 0)

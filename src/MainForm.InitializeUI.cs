@@ -118,13 +118,12 @@ namespace SoftwareManager
             _topBarPanel.Resize += (s, e) =>
             {
                 var cx = _topBarPanel.ClientSize.Width;
-                var bs = btnSize;
                 // Closing the right edge from the panel's client width keeps the three window
                 // buttons pinned right where they were created: close sits rightMargin (10) from
                 // the edge, and min and menu each 3 px left of the button to their right.
-                closeBtn.Left = cx - bs - rightMargin;
-                minBtn.Left = cx - bs * 2 - rightMargin - 3;
-                menuBtn.Left = cx - bs * 3 - 16;
+                closeBtn.Left = cx - btnSize - rightMargin;
+                minBtn.Left = cx - btnSize * 2 - rightMargin - 3;
+                menuBtn.Left = cx - btnSize * 3 - 16;
 
                 if (_searchBox != null && _searchBox.Parent != null)
                 {
@@ -489,8 +488,7 @@ namespace SoftwareManager
                 // other category button is recreated below.
                 _categoryButtons.RemoveAll(b => b != _recommendButton);
 
-                if (container != null)
-                    container.AutoScrollPosition = new Point(0, 0);
+                container.AutoScrollPosition = new Point(0, 0);
                 container.AutoScroll = false;
 
                 var yPos = 0;
@@ -508,7 +506,7 @@ namespace SoftwareManager
                                    ?? new List<Category>();
 
                 var ordered = new List<Category>();
-                var usedIcons = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+                var usedIcons = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
                 foreach (var predefinedName in preferredOrder)
                 {
@@ -516,7 +514,7 @@ namespace SoftwareManager
                         ? iconName
                         : "gear";
                     var matched = allCategories.FirstOrDefault(c =>
-                        string.Equals(GetCategoryIconName(c), defaultIcon, System.StringComparison.OrdinalIgnoreCase));
+                        string.Equals(GetCategoryIconName(c), defaultIcon, StringComparison.OrdinalIgnoreCase));
                     ordered.Add(matched ?? new Category { Name = predefinedName, Icon = defaultIcon });
                     // The preset's icon is marked as used even when no configured category
                     // matched, so a later configured category with that icon is left out.
@@ -563,8 +561,7 @@ namespace SoftwareManager
                     // from a worker thread.
                     btn.IconImage = LoadEmbeddedCategoryIcon(GetCategoryIconName(cat));
                     btn.Invalidate();
-                    var currentBtn = btn;
-                    System.Threading.Tasks.Task.Run(async () => await LoadCategoryIconAsync(currentBtn));
+                    Task.Run(async () => await LoadCategoryIconAsync(btn));
                     // Buttons are 40 px tall with a 2 px gap, spaced 42 px apart.
                     yPos += 42;
                 }
@@ -686,7 +683,6 @@ namespace SoftwareManager
             var y = cy - h / 2;
             var lidHeight = h / 4;
 
-
             using (var path = new GraphicsPath())
             {
                 path.AddPolygon(new PointF[]
@@ -765,7 +761,7 @@ namespace SoftwareManager
 
             for (var i = 0; i < prev.Count; i++)
             {
-                if (!string.Equals(prev[i], curr[i], System.StringComparison.Ordinal))
+                if (!string.Equals(prev[i], curr[i], StringComparison.Ordinal))
                     return false;
             }
 
@@ -833,7 +829,7 @@ namespace SoftwareManager
                             {
                                 // Image swaps run on the UI thread, so the old icon is disposed
                                 // only while no paint can be using it.
-                                btn.Invoke(new System.Action(() =>
+                                btn.Invoke(new Action(() =>
                                 {
                                     if (btn.IconImage != null) btn.IconImage.Dispose();
                                     btn.IconImage = resizedImg;
@@ -864,7 +860,7 @@ namespace SoftwareManager
                         origImg.Dispose();
                         if (btn.InvokeRequired)
                         {
-                            btn.Invoke(new System.Action(() =>
+                            btn.Invoke(new Action(() =>
                             {
                                 if (btn.IconImage != null) btn.IconImage.Dispose();
                                 btn.IconImage = resizedImg;

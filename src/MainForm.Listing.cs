@@ -90,7 +90,6 @@ namespace SoftwareManager
                 Size = new Size(320, 260),
                 BackColor = Color.White
             };
-            card.Paint += (s, e) => { };
 
             var iconBox = new Panel
             {
@@ -110,7 +109,7 @@ namespace SoftwareManager
                 int radius = 30;
                 Rectangle circleRect = new Rectangle(cx - radius, cy - radius, radius * 2, radius * 2);
 
-                using (var bgBrush = new System.Drawing.SolidBrush(ColorTranslator.FromHtml("#3B82F6")))
+                using (var bgBrush = new SolidBrush(ColorTranslator.FromHtml("#3B82F6")))
                 {
                     g.FillEllipse(bgBrush, circleRect);
 
@@ -204,7 +203,7 @@ namespace SoftwareManager
                             {
                                 try
                                 {
-                                    Control parent = _contentPanel?.Parent as Control;
+                                    Control parent = _contentPanel?.Parent;
                                     parent?.Controls.Clear();
                                     MessageBox.Show("网络已恢复，正在重新加载软件列表...", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
                                     Application.Restart();
@@ -301,7 +300,7 @@ namespace SoftwareManager
                 c.Location = new Point(x, y);
             }
 
-            card.Resize += (s, e) => CenterCard(card, card.Parent as Control);
+            card.Resize += (s, e) => CenterCard(card, card.Parent);
 
             // Centring is requested several times, against the content panel first and then
             // against root. Each call simply recomputes the location from whichever parent it is
@@ -393,8 +392,7 @@ namespace SoftwareManager
             IEnumerable<SoftwareInfo> filtered = _allSoftware;
             // An empty category, or one whose name contains either "all" word, applies no category
             // filter.
-            if (!(!string.IsNullOrEmpty(_currentCategory) && (_currentCategory.Contains("全部") || _currentCategory.Contains("所有"))) &&
-                !string.IsNullOrEmpty(_currentCategory))
+            if (!string.IsNullOrEmpty(_currentCategory) && !_currentCategory.Contains("全部") && !_currentCategory.Contains("所有"))
                 filtered = filtered.Where(s => s.Category == _currentCategory);
 
             if (!string.IsNullOrEmpty(_searchKeyword) && _searchKeyword != "搜索软件...")

@@ -45,7 +45,7 @@ namespace SoftwareManager
         }
 
         // ==========================================================================
-        // 装机必备：新按钮状态机
+        // 装机必备：按钮状态机
         // ==========================================================================
 
         /// <summary>根据软件状态返回对应的按钮文字</summary>
@@ -81,7 +81,7 @@ namespace SoftwareManager
         }
 
         /// <summary>
-        /// 安装/更新单个装机必备软件（包装版调用，兼容旧代码）
+        /// 安装/更新单个装机必备软件
         /// </summary>
         private void InstallRecommendedSoftware(
             SoftwareInfo sw,
@@ -135,7 +135,7 @@ namespace SoftwareManager
         }
 
         /// <summary>
-        /// 取消单个装机必備软件（下载中 or 排队中）
+        /// 取消单个装机必备软件（下载中 or 排队中）
         /// 返回 true 表示执行了取消操作
         /// </summary>
         private bool CancelRecommendedCard(SoftwareInfo sw, NoFocusButton installBtn, Label nameLabel, Label versionLabel)
@@ -304,9 +304,9 @@ namespace SoftwareManager
             _cancelledDownloadNames.Remove(sw.Name);
 
             // 清除旧的预取消标记，避免"下载未完成就取消"后的重下残留导致瞬间完成
-            if (_downloadManager is HttpClientDownloader ppDl)
+            if (_downloadManager is HttpClientDownloader httpDl)
             {
-                ppDl.ClearPreCancel(sw.Name);
+                httpDl.ClearPreCancel(sw.Name);
             }
 
             // --- 装机必备开始安装，按钮变为取消 ---
@@ -364,7 +364,7 @@ namespace SoftwareManager
                     }
                     else if (e.Status == SoftwareStatus.Downloaded)
                     {
-                        versionLabel.Text = $"下载完成，排队安装中...";
+                        versionLabel.Text = "下载完成，排队安装中...";
                         installBtn.Text = "取消";
                         installBtn.BackColor = Color.Orange;
                         if (_statusLabel != null)
@@ -601,8 +601,7 @@ namespace SoftwareManager
                     // install-queue entry added by the success path stays until EnqueueInstall
                     // ends, so a cancel while the item waits to install still finds it.
                     _queueCts.TryRemove(sw.Name, out _);
-                    byte _dl;
-                    _activeDownloadNames.TryRemove(sw.Name, out _dl);
+                    _activeDownloadNames.TryRemove(sw.Name, out _);
                     // Only the entry that still points at this task is removed, so a newer run for
                     // the same name that has already registered itself keeps its entry.
                     if (_recommendedDownloadTasks.TryGetValue(sw.Name, out var currentDl) && currentDl == currentDownloadTask)

@@ -4,18 +4,12 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using SoftwareManager.Models;
 using SoftwareManager.Services;
 using SoftwareManager.Utils;
-using DrawingSize = System.Drawing.Size;
-using DrawingPoint = System.Drawing.Point;
-using DrawingFont = System.Drawing.Font;
-using WinFormsLabel = System.Windows.Forms.Label;
-using WinFormsButton = System.Windows.Forms.Button;
 
 namespace SoftwareManager
 {
@@ -40,27 +34,27 @@ namespace SoftwareManager
             string updatePath = Path.Combine(Path.GetTempPath(), "SoftwareManager_Update_" + SanitizeVersionForPath(info.Version) + ".exe");
             try
             {
-                using (System.Net.Http.HttpClient client = MainForm.CreateUpdateHttpClient())
+                using (System.Net.Http.HttpClient client = CreateUpdateHttpClient())
                 {
                     using (System.Net.Http.HttpResponseMessage response = await client.GetAsync(info.DownloadUrl, System.Net.Http.HttpCompletionOption.ResponseHeadersRead))
                     {
                         response.EnsureSuccessStatusCode();
                         long? totalBytes = response.Content.Headers.ContentLength;
-                        using (System.IO.Stream stream = await response.Content.ReadAsStreamAsync())
+                        using (Stream stream = await response.Content.ReadAsStreamAsync())
                         {
                             using (FileStream fs = new FileStream(updatePath, FileMode.Create, FileAccess.Write, FileShare.None))
                             {
                                 byte[] buffer = new byte[81920];
-                                long downloaded = 0L;
+                                long downloaded = 0;
                                 DateTime lastReport = DateTime.MinValue;
                                 int read;
                                 while ((read = await stream.ReadAsync(buffer, 0, buffer.Length)) > 0)
                                 {
                                     await fs.WriteAsync(buffer, 0, read);
-                                    downloaded += (long)read;
+                                    downloaded += read;
                                     if (totalBytes.HasValue)
                                     {
-                                        int pct = Math.Min(100, Math.Max(0, (int)(downloaded * 100L / totalBytes.Value)));
+                                        int pct = Math.Min(100, Math.Max(0, (int)(downloaded * 100 / totalBytes.Value)));
                                         if ((DateTime.Now - lastReport).TotalMilliseconds > 100.0)
                                         {
                                             progress.Value = pct;
@@ -99,12 +93,12 @@ namespace SoftwareManager
                                         updatePath, currentExe, currentExe, updatePath, currentExeName
                                     );
                                     File.WriteAllText(batchPath, batchContent, new System.Text.UTF8Encoding(true));
-                                    var psi = new System.Diagnostics.ProcessStartInfo
+                                    var psi = new ProcessStartInfo
                                     {
                                         FileName = batchPath,
                                         CreateNoWindow = true,
                                         UseShellExecute = true,
-                                        WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden
+                                        WindowStyle = ProcessWindowStyle.Hidden
                                     };
                                     try
                                     {
@@ -131,10 +125,10 @@ namespace SoftwareManager
                     }
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
                 progress.Visible = false;
-                statusLbl.Text = "下载失败: " + ex2.Message;
+                statusLbl.Text = "下载失败: " + ex.Message;
                 statusLbl.ForeColor = ColorDanger;
                 _statusLabel.Text = statusLbl.Text;
                 _statusLabel.ForeColor = ColorDanger;
@@ -183,8 +177,7 @@ namespace SoftwareManager
 
         private string GetCurrentVersion()
         {
-            string ver = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString();
-            return ver ?? "1.0.0";
+            return System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "1.0.0";
         }
 
         private bool IsNewerVersion(string newVersion, string currentVersion)
@@ -226,35 +219,35 @@ namespace SoftwareManager
             _statusProgressBar.Value = 0;
             Task.Run(async () =>
             {
-                string updatePath = System.IO.Path.Combine(Path.GetTempPath(), "SoftwareManager_Update_" + SanitizeVersionForPath(info.Version) + ".exe");
-                System.Net.Http.HttpClient updateHttpClient = MainForm.CreateUpdateHttpClient();
+                string updatePath = Path.Combine(Path.GetTempPath(), "SoftwareManager_Update_" + SanitizeVersionForPath(info.Version) + ".exe");
+                System.Net.Http.HttpClient updateHttpClient = CreateUpdateHttpClient();
                 try
                 {
                     using (System.Net.Http.HttpResponseMessage response = await updateHttpClient.GetAsync(info.DownloadUrl, System.Net.Http.HttpCompletionOption.ResponseHeadersRead))
                     {
                         response.EnsureSuccessStatusCode();
                         long? totalBytes = response.Content.Headers.ContentLength;
-                        using (System.IO.Stream stream = await response.Content.ReadAsStreamAsync())
+                        using (Stream stream = await response.Content.ReadAsStreamAsync())
                         {
-                            using (System.IO.FileStream fs = new FileStream(updatePath, FileMode.Create, FileAccess.Write, FileShare.None))
+                            using (FileStream fs = new FileStream(updatePath, FileMode.Create, FileAccess.Write, FileShare.None))
                             {
                                 byte[] buffer = new byte[81920];
-                                long downloaded = 0L;
+                                long downloaded = 0;
                                 DateTime lastProgressTime = DateTime.Now;
                                 int read;
                                 while ((read = await stream.ReadAsync(buffer, 0, buffer.Length)) > 0)
                                 {
                                     await fs.WriteAsync(buffer, 0, read);
-                                    downloaded += (long)read;
+                                    downloaded += read;
                                     if (totalBytes.HasValue && (DateTime.Now - lastProgressTime).TotalMilliseconds > 200.0)
                                     {
-                                        int progress = Math.Min(100, Math.Max(0, (int)(downloaded * 100L / totalBytes.Value)));
+                                        int progress = Math.Min(100, Math.Max(0, (int)(downloaded * 100 / totalBytes.Value)));
                                         string current = (downloaded / 1024.0 / 1024.0).ToString("F1");
                                         string total = (totalBytes.Value / 1024.0 / 1024.0).ToString("F1");
                                         _statusLabel.Invoke((MethodInvoker)delegate
                                         {
                                             _statusLabel.Text = "正在下载更新... " + progress.ToString() + "% (" + current + "MB / " + total + "MB)";
-                                            _statusLabel.ForeColor = MainForm.ColorWarning;
+                                            _statusLabel.ForeColor = ColorWarning;
                                         });
                                         if (_statusProgressBar != null)
                                         {
@@ -272,7 +265,7 @@ namespace SoftwareManager
                     _statusLabel.Invoke((MethodInvoker)delegate
                     {
                         _statusLabel.Text = "";
-                        _statusLabel.ForeColor = MainForm.ColorTextSecondary;
+                        _statusLabel.ForeColor = ColorTextSecondary;
                         if (_statusUpgradeIcon != null)
                         {
                             _statusUpgradeIcon.Visible = false;
@@ -308,12 +301,12 @@ namespace SoftwareManager
                             updatePath, currentExe, currentExe, updatePath, currentExeName
                         );
                         File.WriteAllText(batchPath, batchContent, new System.Text.UTF8Encoding(true));
-                        var psi = new System.Diagnostics.ProcessStartInfo
+                        var psi = new ProcessStartInfo
                         {
                             FileName = batchPath,
                             CreateNoWindow = true,
                             UseShellExecute = true,
-                            WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden
+                            WindowStyle = ProcessWindowStyle.Hidden
                         };
                         try
                         {
@@ -334,12 +327,12 @@ namespace SoftwareManager
                     await Task.Delay(500);
                     Application.Exit();
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
                     _statusLabel.Invoke((MethodInvoker)delegate
                     {
-                        _statusLabel.Text = "下载失败: " + ex2.Message;
-                        _statusLabel.ForeColor = MainForm.ColorDanger;
+                        _statusLabel.Text = "下载失败: " + ex.Message;
+                        _statusLabel.ForeColor = ColorDanger;
                         if (_statusProgressBar != null)
                         {
                             _statusProgressBar.Visible = false;
@@ -502,7 +495,7 @@ namespace SoftwareManager
                 Aria2Downloader aria2 = new Aria2Downloader();
                 aria2.MaxConnections = (_config != null && _config.Aria2ConnectionsRecommended > 0)
                     ? _config.Aria2ConnectionsRecommended
-                    : (((_config != null && _config.Aria2Connections > 0) ? _config.Aria2Connections : 32));
+                    : ((_config != null && _config.Aria2Connections > 0) ? _config.Aria2Connections : 32);
                 _downloadManager = aria2;
             }
             else if (mode == "thunder")
@@ -516,7 +509,7 @@ namespace SoftwareManager
             HttpClientDownloader httpDl = _downloadManager as HttpClientDownloader;
             if (httpDl != null)
             {
-                string defaultInstallPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86));
+                string defaultInstallPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
                 httpDl.OneClickInstallPath = GetLocalSetting("OneClickInstallPath", defaultInstallPath);
             }
             _downloadManager.ProgressChanged += OnDownloadProgressChanged;
@@ -525,11 +518,11 @@ namespace SoftwareManager
         private static Image LoadAppIcon(string icoPath, int targetSize)
         {
             byte[] iconBytes = TryLoadEmbeddedLogoBytes();
-            if (iconBytes == null && icoPath != null && System.IO.File.Exists(icoPath))
+            if (iconBytes == null && icoPath != null && File.Exists(icoPath))
             {
                 try
                 {
-                    iconBytes = System.IO.File.ReadAllBytes(icoPath);
+                    iconBytes = File.ReadAllBytes(icoPath);
                 }
                 catch
                 {
@@ -539,15 +532,15 @@ namespace SoftwareManager
             {
                 try
                 {
-                    using (System.IO.MemoryStream ms = new System.IO.MemoryStream(iconBytes))
+                    using (MemoryStream ms = new MemoryStream(iconBytes))
                     {
-                        using (System.Drawing.Icon originalIcon = new System.Drawing.Icon((System.IO.Stream)ms))
+                        using (Icon originalIcon = new Icon(ms))
                         {
-                            System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(targetSize, targetSize);
-                            using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(bitmap))
+                            Bitmap bitmap = new Bitmap(targetSize, targetSize);
+                            using (Graphics g = Graphics.FromImage(bitmap))
                             {
-                                g.Clear(System.Drawing.Color.Transparent);
-                                g.DrawIcon(originalIcon, new System.Drawing.Rectangle(0, 0, targetSize, targetSize));
+                                g.Clear(Color.Transparent);
+                                g.DrawIcon(originalIcon, new Rectangle(0, 0, targetSize, targetSize));
                             }
                             return bitmap;
                         }
@@ -575,11 +568,11 @@ namespace SoftwareManager
                 };
                 foreach (string name in resourceNames)
                 {
-                    using (System.IO.Stream stream = asm.GetManifestResourceStream(name))
+                    using (Stream stream = asm.GetManifestResourceStream(name))
                     {
                         if (stream != null)
                         {
-                            using (System.IO.MemoryStream ms = new System.IO.MemoryStream())
+                            using (MemoryStream ms = new MemoryStream())
                             {
                                 stream.CopyTo(ms);
                                 return ms.ToArray();
@@ -596,7 +589,7 @@ namespace SoftwareManager
 
         private static string ResolveLogoPath()
         {
-            System.IO.DirectoryInfo dir = new System.IO.DirectoryInfo(System.Windows.Forms.Application.StartupPath);
+            DirectoryInfo dir = new DirectoryInfo(Application.StartupPath);
             for (int i = 0; i < 5 && dir != null; i++)
             {
                 string[] names = new string[]
@@ -606,8 +599,8 @@ namespace SoftwareManager
                 };
                 foreach (string name in names)
                 {
-                    string full = System.IO.Path.Combine(dir.FullName, name);
-                    if (System.IO.File.Exists(full))
+                    string full = Path.Combine(dir.FullName, name);
+                    if (File.Exists(full))
                     {
                         return full;
                     }
@@ -617,19 +610,19 @@ namespace SoftwareManager
             return null;
         }
 
-        private System.Windows.Forms.Button CreateWindowControlButton(string iconType, int size, int y, int rightMargin, int indexFromRight, System.Drawing.Color iconColor, System.Drawing.Color hoverColor, System.Drawing.Color activeColor, bool isCloseStyle)
+        private Button CreateWindowControlButton(string iconType, int size, int y, int rightMargin, int indexFromRight, Color iconColor, Color hoverColor, Color activeColor, bool isCloseStyle)
         {
-            MainForm.NoFocusButton btn = new MainForm.NoFocusButton();
-            btn.Size = new System.Drawing.Size(size, size);
-            btn.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
-            btn.BackColor = System.Drawing.Color.Transparent;
-            btn.Cursor = System.Windows.Forms.Cursors.Hand;
+            NoFocusButton btn = new NoFocusButton();
+            btn.Size = new Size(size, size);
+            btn.FlatStyle = FlatStyle.Flat;
+            btn.BackColor = Color.Transparent;
+            btn.Cursor = Cursors.Hand;
             btn.TabStop = false;
             btn.FlatAppearance.BorderSize = 0;
             btn.FlatAppearance.MouseOverBackColor = hoverColor;
             btn.FlatAppearance.MouseDownBackColor = activeColor;
             btn.UseVisualStyleBackColor = false;
-            btn.Location = new System.Drawing.Point(this.Width - rightMargin - size * (3 - indexFromRight) - 3 * (2 - indexFromRight), y);
+            btn.Location = new Point(Width - rightMargin - size * (3 - indexFromRight) - 3 * (2 - indexFromRight), y);
             string iconChar = "";
             if (iconType == "menu")
             {
@@ -657,20 +650,20 @@ namespace SoftwareManager
             };
             btn.Paint += delegate (object s, PaintEventArgs e)
             {
-                System.Drawing.Graphics g = e.Graphics;
+                Graphics g = e.Graphics;
                 g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                 g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
-                using (System.Drawing.Font font = new System.Drawing.Font("Segoe UI Symbol", fontSize, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Pixel))
+                using (Font font = new Font("Segoe UI Symbol", fontSize, FontStyle.Regular, GraphicsUnit.Pixel))
                 {
-                    using (System.Drawing.SolidBrush brush = new System.Drawing.SolidBrush(isHot ? MainForm.ColorTextPrimary : iconColor))
+                    using (SolidBrush brush = new SolidBrush(isHot ? ColorTextPrimary : iconColor))
                     {
-                        using (System.Drawing.StringFormat sf = new System.Drawing.StringFormat
+                        using (StringFormat sf = new StringFormat
                         {
-                            Alignment = System.Drawing.StringAlignment.Center,
-                            LineAlignment = System.Drawing.StringAlignment.Center
+                            Alignment = StringAlignment.Center,
+                            LineAlignment = StringAlignment.Center
                         })
                         {
-                            g.DrawString(iconChar, font, brush, new System.Drawing.RectangleF(0f, 0f, (float)size, (float)size), sf);
+                            g.DrawString(iconChar, font, brush, new RectangleF(0f, 0f, size, size), sf);
                         }
                     }
                 }
@@ -686,19 +679,19 @@ namespace SoftwareManager
                 ReinitializeSemaphores();
                 _allSoftware = _config.Software ?? new List<SoftwareInfo>();
                 RestorePortableStates(_allSoftware);
-                Text = ((_config != null) ? _config.Title : null) ?? "软件管家";
+                Text = _config?.Title ?? "软件管家";
                 if (_sidebarTitle != null)
                 {
-                    _sidebarTitle.Text = ((_config != null) ? _config.Title : null) ?? "软件管家";
+                    _sidebarTitle.Text = _config?.Title ?? "软件管家";
                 }
                 InitializeDownloader(_config?.DownloadComponent);
-                List<Category> categories = ((_config != null) ? _config.Categories : null) ?? new List<Category>();
+                List<Category> categories = _config?.Categories ?? new List<Category>();
                 if (!CategoriesEqual(_lastBuiltCategories, categories))
                 {
                     BuildCategoryButtons();
                     _lastBuiltCategories = (from c in categories
                                             where c != null
-                                            select c.Name).ToList<string>();
+                                            select c.Name).ToList();
                 }
                 DetectInstalledSoftwareAsync();
                 UpdateTitleLabel();
@@ -709,7 +702,7 @@ namespace SoftwareManager
             catch (System.Net.Http.HttpRequestException ex)
             {
                 _statusLabel.Text = "网络异常，请检查网络连接";
-                _statusLabel.ForeColor = MainForm.ColorDanger;
+                _statusLabel.ForeColor = ColorDanger;
                 _config = new AppConfig
                 {
                     IsOfflineMode = true
@@ -719,33 +712,33 @@ namespace SoftwareManager
                 HideLoadingPanel();
                 FilterAndDisplay();
             }
-            catch (TaskCanceledException ex2)
+            catch (TaskCanceledException ex)
             {
                 _statusLabel.Text = "网络请求超时，请检查网络连接";
-                _statusLabel.ForeColor = MainForm.ColorDanger;
+                _statusLabel.ForeColor = ColorDanger;
                 _config = new AppConfig
                 {
                     IsOfflineMode = true
                 };
                 _allSoftware = new List<SoftwareInfo>();
-                Logger.Error($"[LoadConfig] TaskCanceledException: {ex2}");
+                Logger.Error($"[LoadConfig] TaskCanceledException: {ex}");
                 HideLoadingPanel();
                 FilterAndDisplay();
             }
-            catch (System.Exception ex3)
+            catch (Exception ex)
             {
-                Logger.Error($"[LoadConfig] 未知异常: {ex3}");
-                if ((ex3 is System.Net.Http.HttpRequestException) ||
-                    (ex3 is TaskCanceledException) ||
-                    (ex3.InnerException is System.Net.Http.HttpRequestException))
+                Logger.Error($"[LoadConfig] 未知异常: {ex}");
+                if (ex is System.Net.Http.HttpRequestException ||
+                    ex is TaskCanceledException ||
+                    ex.InnerException is System.Net.Http.HttpRequestException)
                 {
                     _statusLabel.Text = "网络异常，请检查网络连接";
                 }
                 else
                 {
-                    _statusLabel.Text = "加载失败: " + ex3.Message;
+                    _statusLabel.Text = "加载失败: " + ex.Message;
                 }
-                _statusLabel.ForeColor = MainForm.ColorDanger;
+                _statusLabel.ForeColor = ColorDanger;
                 _config = new AppConfig
                 {
                     IsOfflineMode = true
@@ -762,18 +755,16 @@ namespace SoftwareManager
             {
                 return;
             }
-            Stopwatch sw = Stopwatch.StartNew();
             int idx = 0;
-            foreach (SoftwareInfo sw2 in _allSoftware)
+            foreach (SoftwareInfo sw in _allSoftware)
             {
                 idx++;
-                if (sw2.Status != SoftwareStatus.Downloading && sw2.Status != SoftwareStatus.Installing && !sw2.IsPortable)
+                if (sw.Status != SoftwareStatus.Downloading && sw.Status != SoftwareStatus.Installing && !sw.IsPortable)
                 {
-                    Stopwatch innerSw = Stopwatch.StartNew();
                     string installedVersion = null;
                     try
                     {
-                        Task<string> detectTask = Task.Run<string>(() => InstalledDetectionService.Detect(sw2.Name));
+                        Task<string> detectTask = Task.Run(() => InstalledDetectionService.Detect(sw.Name));
                         if (detectTask.Wait(3000))
                         {
                             installedVersion = detectTask.Result;
@@ -781,17 +772,15 @@ namespace SoftwareManager
                     }
                     catch (Exception ex)
                     {
-                        Logger.Error($"[DetectInstalledSoftware] [{idx}/{_allSoftware.Count}] 检测异常 {sw2.Name}: {ex.Message}");
+                        Logger.Error($"[DetectInstalledSoftware] [{idx}/{_allSoftware.Count}] 检测异常 {sw.Name}: {ex.Message}");
                     }
-                    innerSw.Stop();
                     if (!string.IsNullOrEmpty(installedVersion))
                     {
-                        sw2.InstalledVersion = installedVersion;
-                        sw2.Status = SoftwareStatus.Installed;
+                        sw.InstalledVersion = installedVersion;
+                        sw.Status = SoftwareStatus.Installed;
                     }
                 }
             }
-            sw.Stop();
         }
     }
 }
