@@ -68,7 +68,7 @@ namespace SoftwareManager.Services
 
                 try
                 {
-                    var sw = System.Diagnostics.Stopwatch.StartNew();
+                    var sw = Stopwatch.StartNew();
                     _aria2Path = EmbeddedResourceHelper.Extract(ARIA2_RESOURCE, ARIA2_EXE);
                     AppLogger.Log($"[Aria2Download] GetAria2Path 获取耗时 {sw.ElapsedMilliseconds}ms，路径={_aria2Path}");
                 }
@@ -198,11 +198,11 @@ namespace SoftwareManager.Services
 
         private bool DownloadSync(SoftwareInfo software, string filePath, bool autoRunInstaller = true, bool suppressFailureEvent = false)
         {
-            var totalSw = System.Diagnostics.Stopwatch.StartNew();
+            var totalSw = Stopwatch.StartNew();
             AppLogger.Log($"[Aria2Download] {software.Name} DownloadSync START");
 
             // 预热还没完成时等它
-            var waitSw = System.Diagnostics.Stopwatch.StartNew();
+            var waitSw = Stopwatch.StartNew();
             bool ready = EnginePreloader.Ready.Wait(60000);
             AppLogger.Log($"[Aria2Download] {software.Name} 等待引擎预热完成={ready}，耗时 {waitSw.ElapsedMilliseconds}ms");
 
@@ -280,7 +280,7 @@ namespace SoftwareManager.Services
                 bool started = false;
 
                 // 计时 Process.Start 耗时（独立 Stopwatch，不影响 totalSw）
-                var startSw = System.Diagnostics.Stopwatch.StartNew();
+                var startSw = Stopwatch.StartNew();
                 try
                 {
                     AppLogger.Log($"[Aria2Download] {software.Name} Process.Start 即将调用...");
@@ -344,7 +344,7 @@ namespace SoftwareManager.Services
                 var readBuf = new char[4096];
                 int rd;
                 bool firstStdoutSeen = false;
-                var readSw = System.Diagnostics.Stopwatch.StartNew();
+                var readSw = Stopwatch.StartNew();
                 while ((rd = stdoutReader.Read(readBuf, 0, readBuf.Length)) > 0)
                 {
                     if (!firstStdoutSeen)
@@ -387,7 +387,7 @@ namespace SoftwareManager.Services
                 // exit code 0 + 文件存在 = 成功
                 if (process.ExitCode == 0 && File.Exists(filePath) && !userCancelled)
                 {
-                    AppLogger.Log($"[Aria2Download] {software.Name} 下载成功，总耗时 {totalSw.ElapsedMilliseconds}ms，文件={filePath}，大小={new System.IO.FileInfo(filePath).Length}");
+                    AppLogger.Log($"[Aria2Download] {software.Name} 下载成功，总耗时 {totalSw.ElapsedMilliseconds}ms，文件={filePath}，大小={new FileInfo(filePath).Length}");
                     OnProgress(new DownloadProgressEventArgs
                     {
                         SoftwareName = software.Name,
@@ -573,7 +573,7 @@ namespace SoftwareManager.Services
             try
             {
                 string exePath = System.Reflection.Assembly.GetExecutingAssembly().Location;
-                var fvi = System.Diagnostics.FileVersionInfo.GetVersionInfo(exePath);
+                var fvi = FileVersionInfo.GetVersionInfo(exePath);
                 FileHelper.AppendAllText(logFile, $"[{DateTime.Now:HH:mm:ss}] Aria2 RunInstaller START: {software.Name} filePath={filePath}\n");
                 FileHelper.AppendAllText(logFile, $"  EXE={exePath} ProductVer={fvi.ProductVersion} BuildTime={File.GetLastWriteTime(exePath):yyyy-MM-dd HH:mm:ss}\n");
             }
@@ -591,11 +591,11 @@ namespace SoftwareManager.Services
                 if (software.IsPortable)
                 {
                     FileHelper.AppendAllText(logFile, "  [绿色软件] 直接启动，不等退出\n");
-                    var pi2 = new ProcessStartInfo { FileName = filePath, UseShellExecute = true };
+                    var startPsi = new ProcessStartInfo { FileName = filePath, UseShellExecute = true };
                     // 启动失败时记录错误
                     try
                     {
-                        Process.Start(pi2);
+                        Process.Start(startPsi);
                     }
                     catch (Exception ex)
                     {
@@ -651,7 +651,7 @@ namespace SoftwareManager.Services
                     // 退出码 0 ≠ 安装真的成功
                     // 等待 1.5s 让卸载注册表条目写入完成
                     FileHelper.AppendAllText(logFile, "  等待1.5秒后检测注册表...\n");
-                    System.Threading.Thread.Sleep(1500);
+                    Thread.Sleep(1500);
                     FileHelper.AppendAllText(logFile, "  开始检测注册表...\n");
 
                     string detectedVer = InstalledDetectionService.Detect(software.Name, forceRefresh: true);
@@ -661,7 +661,7 @@ namespace SoftwareManager.Services
                     if (detectedVer == null && !isUpgrade)
                     {
                         FileHelper.AppendAllText(logFile, $"  首次检测未找到（exitCode={exitCode}），等3秒后重试...\n");
-                        System.Threading.Thread.Sleep(3000);
+                        Thread.Sleep(3000);
                         detectedVer = InstalledDetectionService.Detect(software.Name, forceRefresh: true);
                         
                         // 如果重试后仍未找到，按 installer 文件名推断的关键字再搜索一次
@@ -677,7 +677,7 @@ namespace SoftwareManager.Services
                             if (detectedVer == null)
                             {
                                 FileHelper.AppendAllText(logFile, "  兜底仍未找到，再等5秒做最后一次重试...\n");
-                                System.Threading.Thread.Sleep(5000);
+                                Thread.Sleep(5000);
                                 detectedVer = InstalledDetectionService.Detect(software.Name, forceRefresh: true);
                                 if (detectedVer == null && !string.IsNullOrEmpty(kw))
                                 {
@@ -776,7 +776,7 @@ namespace SoftwareManager.Services
         private static void WaitForProcessTreeExit(int rootPid, TimeSpan timeout)
         {
             string logFile = Path.Combine(Path.GetTempPath(), "SoftwareManager_install.log");
-            var sw = System.Diagnostics.Stopwatch.StartNew();
+            var sw = Stopwatch.StartNew();
             // 记录当前已存在的进程，用于区分「新进程」和「原有进程」
             var initialPids = GetAllProcessIds();
             FileHelper.AppendAllText(logFile, $"    WaitForProcessTreeExit: 初始进程总数={initialPids.Count}\n");
@@ -806,10 +806,10 @@ namespace SoftwareManager.Services
                         string.Join(", ", newProcessNames) + "\n");
 
                     // 新进程里只有根进程的子孙进程才算安装工作
-                    if (newProcessNames.Count == 0 || !HttpClientDownloader.HasActiveDescendant(rootPid))
+                    if (newProcessNames.Count == 0 || !HasActiveDescendant(rootPid))
                     {
                         // 没有新进程在跑了，安装工作已完成
-                        FileHelper.AppendAllText(logFile, $"    没有新进程在跑（安装完成），退出等待\n");
+                        FileHelper.AppendAllText(logFile, "    没有新进程在跑（安装完成），退出等待\n");
                         break;
                     }
                     // 有子孙进程在跑 → 根进程退出了但安装还在继续，继续等
@@ -818,7 +818,7 @@ namespace SoftwareManager.Services
                 // 还在等：继续轮询
                 if (sw.Elapsed.TotalSeconds >= 180)
                 {
-                    FileHelper.AppendAllText(logFile, $"    总体等待超过 {180} 秒，强制退出\n");
+                    FileHelper.AppendAllText(logFile, "    总体等待超过 180 秒，强制退出\n");
                     break;
                 }
 
@@ -827,7 +827,7 @@ namespace SoftwareManager.Services
 
             if (sw.Elapsed >= timeout)
             {
-                FileHelper.AppendAllText(logFile, $"    等待超时（5分钟）\n");
+                FileHelper.AppendAllText(logFile, "    等待超时（5分钟）\n");
             }
         }
 
@@ -1069,7 +1069,7 @@ namespace SoftwareManager.Services
                 {
                     foreach (var mo in searcher.Get())
                     {
-                        int childId = Convert.ToInt32(((System.Management.ManagementObject)mo)["ProcessId"]);
+                        int childId = Convert.ToInt32(mo["ProcessId"]);
                         bool alive;
                         try
                         {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Threading;
@@ -24,7 +25,7 @@ namespace SoftwareManager.Services
 
         static ConfigService()
         {
-            _httpClient = Utils.HttpClientDefaults.CreateWithServicePoint(10);
+            _httpClient = HttpClientDefaults.CreateWithServicePoint(10);
             _serverList = new[]
             {
                 "https://www.mirror-a.example/rjgj",
@@ -103,7 +104,7 @@ namespace SoftwareManager.Services
 
             using (var raceCts = new CancellationTokenSource())
             {
-                var probeTasks = System.Linq.Enumerable.ToArray<Task<ConfigProbeResult>>(System.Linq.Enumerable.Select(servers, (server, idx) =>
+                var probeTasks = servers.Select((server, idx) =>
                 {
                     string serverName = idx == 0 ? "主服务器" : $"备用服务器{idx}";
                     Logger.Info($"[加载配置] 并发尝试 [{serverName}] (硬超时 {timeoutMs}ms)");
@@ -136,14 +137,13 @@ namespace SoftwareManager.Services
                                 ServerConfigUrl = serverConfigUrl
                             };
                         }, TaskScheduler.Default);
-                }));
+                }).ToArray();
 
                 while (probeTasks.Length > 0)
                 {
                     var completed = await Task.WhenAny(probeTasks).ConfigureAwait(false);
 
-                    probeTasks = System.Linq.Enumerable.ToArray(
-                        System.Linq.Enumerable.Where(probeTasks, t => t != completed));
+                    probeTasks = probeTasks.Where(t => t != completed).ToArray();
 
                     var result = await completed.ConfigureAwait(false);
 
@@ -277,12 +277,12 @@ namespace SoftwareManager.Services
                     BaseUrl = CurrentServer;
                     Logger.Info($"[加载配置] [{result.ServerName}] 返回有效配置");
                     Logger.Info($"[加载配置] 服务器连接成功, json长度={json.Length}");
-                    Logger.Info($"[加载配置] 使用服务器配置（非默认）");
+                    Logger.Info("[加载配置] 使用服务器配置（非默认）");
                 }
 
                 if (string.IsNullOrEmpty(json))
                 {
-                    Logger.Error($"[加载配置] 所有服务器均无法连接或返回无效配置，使用默认配置");
+                    Logger.Error("[加载配置] 所有服务器均无法连接或返回无效配置，使用默认配置");
                     isNetworkError = true;
                 }
             }
@@ -340,8 +340,8 @@ namespace SoftwareManager.Services
                     .Distinct()
                     .ToList();
 
-                Config.Categories = new System.Collections.Generic.List<Category>();
-                foreach (var catName in (categories ?? new System.Collections.Generic.List<string>()))
+                Config.Categories = new List<Category>();
+                foreach (var catName in (categories ?? new List<string>()))
                 {
                     Config.Categories.Add(new Category { Name = catName });
                 }
@@ -356,8 +356,8 @@ namespace SoftwareManager.Services
 
             if (Config.Categories != null && Config.Categories.Count > 0)
             {
-                var seenCat = new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
-                var uniqueCats = new System.Collections.Generic.List<Category>();
+                var seenCat = new HashSet<string>(StringComparer.Ordinal);
+                var uniqueCats = new List<Category>();
                 foreach (var cat in Config.Categories)
                 {
                     if (cat != null && !string.IsNullOrEmpty(cat.Name) && seenCat.Add(cat.Name))

@@ -71,8 +71,7 @@ namespace SoftwareManager.Services
             }
 
             // 已取消（下载前就点了取消）
-            byte preFlag;
-            if (_preCancelled.TryRemove(software.Name, out preFlag))
+            if (_preCancelled.TryRemove(software.Name, out _))
             {
                 software.Status = SoftwareStatus.Failed;
                 OnProgress(new DownloadProgressEventArgs
@@ -203,8 +202,7 @@ namespace SoftwareManager.Services
             finally
             {
                 // 确保即使异常也清理
-                CancellationTokenSource removedCts2;
-                _downloads.TryRemove(software.Name, out removedCts2);
+                _downloads.TryRemove(software.Name, out _);
                 _preCancelled.TryRemove(software.Name, out _);
                 cts.Dispose();
             }
@@ -213,8 +211,7 @@ namespace SoftwareManager.Services
         /// <summary>清除下载前取消标记（下次重装时调用）</summary>
         public void ClearPreCancel(string softwareName)
         {
-            byte temp1;
-            _preCancelled.TryRemove(softwareName, out temp1);
+            _preCancelled.TryRemove(softwareName, out _);
         }
 
         private async Task DownloadSingleAsync(SoftwareInfo software, string filePath,
@@ -228,7 +225,7 @@ namespace SoftwareManager.Services
                 Message = "正在连接服务器..."
             });
             using (var response = await DownloadUtils.SharedHttpClient.GetAsync(software.DownloadUrl,
-                System.Net.Http.HttpCompletionOption.ResponseHeadersRead, token))
+                HttpCompletionOption.ResponseHeadersRead, token))
             {
                 response.EnsureSuccessStatusCode();
 
@@ -312,8 +309,7 @@ namespace SoftwareManager.Services
             _preCancelled[softwareName] = 1;
 
             // 如果下载已在进行中，直接取消
-            CancellationTokenSource cts;
-            if (_downloads.TryGetValue(softwareName, out cts))
+            if (_downloads.TryGetValue(softwareName, out var cts))
             {
                 cts.Cancel();
             }
@@ -339,11 +335,11 @@ namespace SoftwareManager.Services
                 if (software.IsPortable)
                 {
                     // 绿色软件：直接启动，不等退出
-                    FileHelper.AppendAllText(logFile, "  [绿色软件] 直接启动，不等退出" + "\n");
+                    FileHelper.AppendAllText(logFile, "  [绿色软件] 直接启动，不等退出\n");
                     var startPsi = new ProcessStartInfo { FileName = filePath, UseShellExecute = true };
-                    try { Process.Start(startPsi); } catch (Exception ex2)
+                    try { Process.Start(startPsi); } catch (Exception ex)
                     {
-                        FileHelper.AppendAllText(logFile, "  [绿色软件] 启动失败: " + ex2.Message + "\n");
+                        FileHelper.AppendAllText(logFile, "  [绿色软件] 启动失败: " + ex.Message + "\n");
                     }
                     var portableVer = software.Version ?? "已下载";
                     software.InstalledVersion = portableVer;
@@ -381,8 +377,7 @@ namespace SoftwareManager.Services
                     proc.WaitForExit();
                     WaitForProcessTreeExit(proc.Id, TimeSpan.FromMinutes(5));
                     exitCode = proc.ExitCode;
-                    FileHelper.AppendAllText(
-                        Path.Combine(Path.GetTempPath(), "SoftwareManager_install.log"),
+                    FileHelper.AppendAllText(logFile,
                         string.Format("[{0:HH:mm:ss}] {1} exitCode={2} oldVer={3} isUpgrade={4}\n",
                             DateTime.Now, software.Name, exitCode, oldVersion, wasUpgrade));
 
@@ -409,12 +404,11 @@ namespace SoftwareManager.Services
                     }
 
                     // 升级或安装：都重新检测实际版本
-                    System.Threading.Thread.Sleep(1500);
+                    Thread.Sleep(1500);
                     string detectedVer = InstalledDetectionService.Detect(software.Name, forceRefresh: true);
-                    string detectLogFile = Path.Combine(Path.GetTempPath(), "SoftwareManager_install.log");
                     string sameVerStr = IsSameVersion(detectedVer, oldVersion) ? "true" : "false";
                     string detLogMsg = "  detectedVer=" + (detectedVer ?? "null") + " IsSameVersion=" + sameVerStr + Environment.NewLine;
-                    FileHelper.AppendAllText(detectLogFile, detLogMsg);
+                    FileHelper.AppendAllText(logFile, detLogMsg);
 
                     if (!string.IsNullOrEmpty(detectedVer))
                     {
@@ -495,11 +489,11 @@ namespace SoftwareManager.Services
             while (sw.Elapsed < timeout)
             {
                 if (!HasActiveDescendant(rootPid)) break;
-                System.Threading.Thread.Sleep(400);
+                Thread.Sleep(400);
             }
         }
 
-        internal static bool HasActiveDescendant(int parentPid)
+        private static bool HasActiveDescendant(int parentPid)
         {
             try
             {

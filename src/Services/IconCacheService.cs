@@ -13,7 +13,7 @@ namespace SoftwareManager.Services
 {
     /// <summary>
     /// 图标缓存服务 — 磁盘缓存 + 内存缓存 + 异步加载
-    /// 图标缓存目录：%TEMP%\xiaobingsoftware\IconCache\
+    /// 图标缓存目录：%TEMP%\brivilinsoftware\IconCache\
     /// </summary>
     public class IconCacheService
     {
@@ -175,7 +175,7 @@ namespace SoftwareManager.Services
         /// </summary>
         public void PreloadIcons(IEnumerable<string> urls)
         {
-            System.Threading.Tasks.Task.Run(async () =>
+            Task.Run(async () =>
             {
                 foreach (string url in urls)
                 {

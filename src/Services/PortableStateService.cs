@@ -119,10 +119,9 @@ namespace SoftwareManager.Services
         public static void RemoveRecord(string name)
         {
             if (string.IsNullOrEmpty(name)) return;
-            // RemoveAll returns the count removed, not kept; Save runs only if something was
-            // removed.
-            var keep = Load().RemoveAll(e => string.Equals(e.Name, name, StringComparison.OrdinalIgnoreCase));
-            if (keep > 0) Save();
+            // Save runs only if something was removed.
+            var removed = Load().RemoveAll(e => string.Equals(e.Name, name, StringComparison.OrdinalIgnoreCase));
+            if (removed > 0) Save();
         }
 
         public static string GetRecordedVersion(string name)
