@@ -6,7 +6,7 @@ using Xunit;
 
 namespace SoftwareManager.Tests
 {
-    /// <summary>Jobs 3 and 4: category lists, paging, ordering and search.</summary>
+    /// <summary>Category lists, paging, ordering and search.</summary>
     public class BrowseTests
     {
         private static string[] CardNames(MainForm form) => Ui.Run(() =>

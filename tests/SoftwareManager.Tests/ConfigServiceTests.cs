@@ -5,7 +5,7 @@ using Xunit;
 
 namespace SoftwareManager.Tests
 {
-    /// <summary>Loading the catalogue from the mirrors, and the version rules the jobs rest on.</summary>
+    /// <summary>Loading the catalogue from the mirrors, and its version rules.</summary>
     public class ConfigServiceTests
     {
         public ConfigServiceTests()

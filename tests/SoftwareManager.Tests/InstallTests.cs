@@ -7,7 +7,7 @@ using Xunit;
 
 namespace SoftwareManager.Tests
 {
-    /// <summary>Jobs 5 to 11: the list card's button with each engine, cancel, portable, reinstall, upgrade.</summary>
+    /// <summary>The list card's button with each engine, cancel, portable, reinstall, upgrade.</summary>
     public class InstallTests
     {
         private static MainForm OpenCategory(string category)

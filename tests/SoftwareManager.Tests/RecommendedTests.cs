@@ -8,7 +8,7 @@ using Xunit;
 
 namespace SoftwareManager.Tests
 {
-    /// <summary>Job 12: the 装机必备 grid, its silent installs, one-click install and cancel.</summary>
+    /// <summary>The 装机必备 grid, its silent installs, one-click install and cancel.</summary>
     public class RecommendedTests
     {
         private static Panel Grid(MainForm form) => Ui.Get<Panel>(form, "_recommendedGridPanel");

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace SoftwareManager.Tests
 {
-    /// <summary>Jobs 1, 2, 16 to 19: the start, offline mode, the sidebar's bottom buttons, the window.</summary>
+    /// <summary>The start, offline mode, the sidebar's bottom buttons, the window.</summary>
     public class StartTests
     {
         [Fact]

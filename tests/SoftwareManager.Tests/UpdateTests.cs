@@ -7,7 +7,7 @@ using Xunit;
 
 namespace SoftwareManager.Tests
 {
-    /// <summary>Jobs 13 to 15: check for updates, self-update, about.</summary>
+    /// <summary>Check for updates, self-update, about.</summary>
     public class UpdateTests
     {
         private static string Status(MainForm form) => Ui.Text(Ui.Get<Label>(form, "_statusLabel"));
